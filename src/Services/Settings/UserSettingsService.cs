@@ -21,6 +21,40 @@ namespace Vellaren.Services.Settings
             set => Salvar("UltimaPastaDestino", value ?? "");
         }
 
+        /// <summary>Folder of the settings file; other per-user files live beside it.</summary>
+        public static string Pasta => Path.GetDirectoryName(_settingsPath)!;
+
+        /// <summary>Web API key of the sign-in service; none set means sign-in is not configured.</summary>
+        public static string? FirebaseApiKey
+        {
+            get => Ler("FirebaseApiKey");
+            set => Salvar("FirebaseApiKey", value ?? "");
+        }
+
+        /// <summary>Project whose database holds the licences.</summary>
+        public static string? FirebaseProjeto
+        {
+            get => Ler("FirebaseProjeto");
+            set => Salvar("FirebaseProjeto", value ?? "");
+        }
+
+        /// <summary>
+        /// Optional address that the sign-in and database requests go through instead of the
+        /// service's own hosts (an emulator or the stand-in server).
+        /// </summary>
+        public static string? FirebaseServidor
+        {
+            get => Ler("FirebaseServidor");
+            set => Salvar("FirebaseServidor", value ?? "");
+        }
+
+        /// <summary>Address of the update manifest; none set means no update check.</summary>
+        public static string? UrlAtualizacao
+        {
+            get => Ler("UrlAtualizacao");
+            set => Salvar("UrlAtualizacao", value ?? "");
+        }
+
         private static string? Ler(string chave)
         {
             try

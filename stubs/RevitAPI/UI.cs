@@ -1,0 +1,145 @@
+// Stand-in for Revit's UI API (Autodesk.Revit.UI), not Revit itself: the ribbon is kept as plain
+// lists so a host can print it; a command is only created when the host resolves a button.
+using Autodesk.Revit.DB;
+
+namespace Autodesk.Revit.UI
+{
+    public enum Result
+    {
+        Failed = -1,
+        Succeeded = 0,
+        Cancelled = 1,
+    }
+
+    public interface IExternalApplication
+    {
+        Result OnStartup(UIControlledApplication application);
+        Result OnShutdown(UIControlledApplication application);
+    }
+
+    public interface IExternalCommand
+    {
+        Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements);
+    }
+
+    /// <summary>What Revit hands a command when its button is clicked.</summary>
+    public class ExternalCommandData
+    {
+    }
+
+    /// <summary>The elements a failed command may hand back to Revit to highlight.</summary>
+    public class ElementSet
+    {
+    }
+
+    /// <summary>The application as an add-in sees it at startup: it owns the ribbon.</summary>
+    public class UIControlledApplication
+    {
+        private readonly Dictionary<string, List<RibbonPanel>> _abas = new();
+
+        /// <summary>Revit refuses a tab name that already exists.</summary>
+        public void CreateRibbonTab(string tabName)
+        {
+            if (_abas.ContainsKey(tabName))
+                throw new ArgumentException($"A tab named \"{tabName}\" already exists.", nameof(tabName));
+            _abas[tabName] = new List<RibbonPanel>();
+        }
+
+        /// <summary>Revit refuses a panel on a tab that was never created.</summary>
+        public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
+        {
+            if (!_abas.TryGetValue(tabName, out var paineis))
+                throw new ArgumentException($"No tab named \"{tabName}\" exists.", nameof(tabName));
+            var painel = new RibbonPanel(panelName);
+            paineis.Add(painel);
+            return painel;
+        }
+
+        /// <summary>The tabs in creation order, as the host draws them.</summary>
+        public IReadOnlyCollection<string> RibbonTabNames => _abas.Keys;
+
+        public List<RibbonPanel> GetRibbonPanels(string tabName)
+            => _abas.TryGetValue(tabName, out var paineis) ? new List<RibbonPanel>(paineis) : new List<RibbonPanel>();
+    }
+
+    public class RibbonPanel
+    {
+        private readonly List<RibbonItem> _itens = new();
+
+        internal RibbonPanel(string name) => Name = name;
+
+        public string Name { get; }
+
+        public RibbonItem AddItem(RibbonItemData itemData)
+        {
+            var item = itemData switch
+            {
+                PushButtonData p => new PushButton(p),
+                _ => throw new ArgumentException("Unsupported ribbon item.", nameof(itemData)),
+            };
+            _itens.Add(item);
+            return item;
+        }
+
+        public IList<RibbonItem> GetItems() => new List<RibbonItem>(_itens);
+    }
+
+    public abstract class RibbonItemData
+    {
+        protected RibbonItemData(string name) => Name = name;
+
+        public string Name { get; }
+        public string ToolTip { get; set; } = "";
+    }
+
+    public class PushButtonData : RibbonItemData
+    {
+        public PushButtonData(string name, string text, string assemblyName, string className) : base(name)
+        {
+            Text = text;
+            AssemblyName = assemblyName;
+            ClassName = className;
+        }
+
+        public string Text { get; set; }
+        public string AssemblyName { get; set; }
+        public string ClassName { get; set; }
+    }
+
+    public abstract class RibbonItem
+    {
+        protected RibbonItem(RibbonItemData data)
+        {
+            Name = data.Name;
+            ToolTip = data.ToolTip;
+        }
+
+        public string Name { get; }
+        public string ToolTip { get; set; }
+    }
+
+    public class PushButton : RibbonItem
+    {
+        internal PushButton(PushButtonData data) : base(data)
+        {
+            ItemText = data.Text;
+            AssemblyName = data.AssemblyName;
+            ClassName = data.ClassName;
+        }
+
+        public string ItemText { get; set; }
+        public string AssemblyName { get; }
+        public string ClassName { get; }
+    }
+}
+
+namespace Autodesk.Revit.UI.Events
+{
+    /// <summary>
+    /// Revit's UI event arguments live in this namespace; App.cs imports it and subscribes to none,
+    /// so the stand-in holds no event type yet.
+    /// </summary>
+    internal static class NamespaceAnchor
+    {
+    }
+}
