@@ -4,6 +4,7 @@ using Autodesk.Revit.UI;
 using Vellaren.Models;
 using Vellaren.Services.Licenca;
 using Vellaren.Views.Export;
+using Vellaren.Views.Shared;
 
 namespace Vellaren.Commands;
 
@@ -27,5 +28,5 @@ public class ExportarDWGCommand : IExternalCommand
         return Result.Succeeded;
     }
 
-    private static LicencaInfo? ObterLicenca() => LicencaCache.Obter();
+    private static LicencaInfo? ObterLicenca() => LoginWindow.ObterLicenca();
 }

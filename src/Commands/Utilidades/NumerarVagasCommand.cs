@@ -14,7 +14,7 @@ public class NumerarVagasCommand : IExternalCommand
 {
     public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
     {
-        var licenca = Vellaren.Services.Licenca.LicencaCache.Obter();
+        var licenca = LoginWindow.ObterLicenca();
         if (licenca is null) return Result.Cancelled;
         // Free users get the upgrade dialog instead of the tool.
         if (!licenca.EhPro)
