@@ -1,5 +1,7 @@
 // Stand-in for Revit's API (Autodesk.Revit.DB), not Revit itself: plain in-memory objects with
 // only the members the add-in's files call.
+using System.Collections;
+
 namespace Autodesk.Revit.DB;
 
 /// <summary>Id of an element; compared by value, as Revit does.</summary>
@@ -18,4 +20,62 @@ public class ElementId : IEquatable<ElementId>
 
     public static bool operator ==(ElementId? a, ElementId? b) => a is null ? b is null : a.Equals(b);
     public static bool operator !=(ElementId? a, ElementId? b) => !(a == b);
+}
+
+/// <summary>An open project: it holds its elements, each under the id it gave it.</summary>
+public partial class Document
+{
+    private readonly Dictionary<ElementId, Element> _elementos = new();
+    private long _proximoId = 100000;
+
+    public string Title { get; set; } = "Projeto";
+
+    public Element? GetElement(ElementId id) => id is not null && _elementos.TryGetValue(id, out var e) ? e : null;
+
+    internal IEnumerable<Element> Elementos => _elementos.Values;
+
+    internal T Adicionar<T>(T elemento) where T : Element
+    {
+        elemento.Id = new ElementId(_proximoId++);
+        elemento.Document = this;
+        _elementos[elemento.Id] = elemento;
+        return elemento;
+    }
+}
+
+public class Element
+{
+    public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
+    public Document Document { get; internal set; } = null!;
+    public virtual string Name { get; set; } = "";
+}
+
+/// <summary>The document's elements that pass every filter applied so far.</summary>
+public class FilteredElementCollector : IEnumerable<Element>
+{
+    private IEnumerable<Element> _elementos;
+
+    public FilteredElementCollector(Document document) => _elementos = document.Elementos;
+
+    /// <summary>Matches the class and its subclasses.</summary>
+    public FilteredElementCollector OfClass(Type type)
+    {
+        _elementos = _elementos.Where(type.IsInstanceOfType);
+        return this;
+    }
+
+    public IEnumerator<Element> GetEnumerator() => _elementos.ToList().GetEnumerator();
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+}
+
+public class View : Element
+{
+}
+
+public class ViewSheet : View
+{
+    public string SheetNumber { get; set; } = "";
+
+    public static ViewSheet Create(Document document, ElementId titleBlockTypeId)
+        => document.Adicionar(new ViewSheet { SheetNumber = "A" + (document.Elementos.OfType<ViewSheet>().Count() + 101) });
 }

@@ -25,6 +25,20 @@ namespace Autodesk.Revit.UI
     /// <summary>What Revit hands a command when its button is clicked.</summary>
     public class ExternalCommandData
     {
+        public UIApplication Application { get; set; } = new();
+    }
+
+    public class UIApplication
+    {
+        /// <summary>Null when no document is open.</summary>
+        public UIDocument? ActiveUIDocument { get; set; }
+    }
+
+    public class UIDocument
+    {
+        public UIDocument(Document document) => Document = document;
+
+        public Document Document { get; }
     }
 
     /// <summary>The elements a failed command may hand back to Revit to highlight.</summary>

@@ -57,8 +57,9 @@ namespace Vellaren.Services.Export
                 try
                 {
                     var doc = DxfDocument.Load(prancha.CaminhoDxf);
+                    var bbox = CalcularBoundingBox(doc);
                     documentosFonte.Add(doc);
-                    bboxes.Add(CalcularBoundingBox(doc));
+                    bboxes.Add(bbox);
                 }
                 catch (Exception ex)
                 {

@@ -152,7 +152,7 @@ namespace Vellaren.Services.Export
                 caminhoSaidaDxf,
                 onProgresso: (atual, total, nomeAtual) =>
                 {
-                    onStatus?.Invoke($"[{atual}/{total}] Mesclando: {nomeAtual}");
+                    onStatus?.Invoke($"[{atual}/{total}] {nomeAtual}");
                     FlushDispatcher();
                 });
 
