@@ -79,3 +79,53 @@ public class ViewSheet : View
     public static ViewSheet Create(Document document, ElementId titleBlockTypeId)
         => document.Adicionar(new ViewSheet { SheetNumber = "A" + (document.Elementos.OfType<ViewSheet>().Count() + 101) });
 }
+
+public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }
+
+/// <summary>Changes to a document are made between Start and Commit; one at a time per document.</summary>
+public class Transaction : IDisposable
+{
+    private readonly Document _documento;
+    private TransactionStatus _status = TransactionStatus.Uninitialized;
+
+    public Transaction(Document document, string name)
+    {
+        _documento = document;
+        Name = name;
+    }
+
+    public string Name { get; }
+
+    public TransactionStatus GetStatus() => _status;
+
+    public TransactionStatus Start()
+    {
+        if (_documento.TransacaoAberta is not null)
+            throw new Autodesk.Revit.Exceptions.InvalidOperationException("Another transaction is already open in this document.");
+        _documento.TransacaoAberta = this;
+        return _status = TransactionStatus.Started;
+    }
+
+    public TransactionStatus Commit() => Encerrar(TransactionStatus.Committed);
+
+    public TransactionStatus RollBack() => Encerrar(TransactionStatus.RolledBack);
+
+    private TransactionStatus Encerrar(TransactionStatus status)
+    {
+        if (_status != TransactionStatus.Started)
+            throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has not been started.");
+        _documento.TransacaoAberta = null;
+        return _status = status;
+    }
+
+    /// <summary>A transaction still open when disposed is rolled back.</summary>
+    public void Dispose()
+    {
+        if (_status == TransactionStatus.Started) RollBack();
+    }
+}
+
+public partial class Document
+{
+    internal Transaction? TransacaoAberta { get; set; }
+}

@@ -1,0 +1,12 @@
+// Stand-in for Revit's API (Autodesk.Revit.Exceptions), not Revit itself.
+namespace Autodesk.Revit.Exceptions;
+
+public class ApplicationException : System.Exception
+{
+    public ApplicationException(string message) : base(message) { }
+}
+
+public class InvalidOperationException : ApplicationException
+{
+    public InvalidOperationException(string message) : base(message) { }
+}
