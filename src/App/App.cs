@@ -163,6 +163,15 @@ public class App : IExternalApplication
         });
 
         panelUtilidades.AddItem(new PushButtonData(
+            "ImportarTabelaExcel",
+            "Importar\nTabela Excel",
+            assemblyPath,
+            "Vellaren.Commands.Utilidades.ImportarTabelaExcelCommand")
+        {
+            ToolTip = "Importa intervalos nomeados de uma planilha Excel como tabelas em vistas de desenho, com textos, linhas e cores das células."
+        });
+
+        panelUtilidades.AddItem(new PushButtonData(
             "DiagnosticoNiveis",
             "Diagnóstico\nde Níveis",
             assemblyPath,

@@ -28,26 +28,133 @@ public partial class Document
     private readonly Dictionary<ElementId, Element> _elementos = new();
     private long _proximoId = 100000;
 
+    public Document() => Create = new Autodesk.Revit.Creation.Document(this);
+
     public string Title { get; set; } = "Projeto";
+
+    /// <summary>Makes new elements that Revit creates through the document.</summary>
+    public Autodesk.Revit.Creation.Document Create { get; }
+
+    public View? ActiveView { get; internal set; }
 
     public Element? GetElement(ElementId id) => id is not null && _elementos.TryGetValue(id, out var e) ? e : null;
 
     internal IEnumerable<Element> Elementos => _elementos.Values;
 
-    internal T Adicionar<T>(T elemento) where T : Element
+    /// <summary>
+    /// The host's side: puts an element into the document, as the project template or the opened
+    /// file would have it. The add-in creates elements through Revit's own Create methods.
+    /// </summary>
+    public T AddElement<T>(T element) where T : Element
     {
-        elemento.Id = new ElementId(_proximoId++);
-        elemento.Document = this;
-        _elementos[elemento.Id] = elemento;
-        return elemento;
+        element.Id = new ElementId(_proximoId++);
+        element.Document = this;
+        _elementos[element.Id] = element;
+        return element;
+    }
+
+    /// <summary>Deletes the element and the elements that belong to it (a view's own elements).</summary>
+    public ICollection<ElementId> Delete(ElementId elementId)
+    {
+        if (!_elementos.Remove(elementId))
+            throw new Autodesk.Revit.Exceptions.ArgumentException("The element does not exist in the document.");
+        var apagados = new List<ElementId> { elementId };
+        foreach (var dono in _elementos.Values.Where(e => e.OwnerViewId == elementId).ToList())
+            apagados.AddRange(Delete(dono.Id));
+        return apagados;
     }
 }
 
 public class Element
 {
+    private readonly List<Parameter> _parametros = new();
+
     public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
     public Document Document { get; internal set; } = null!;
     public virtual string Name { get; set; } = "";
+    /// <summary>The view an annotation or detail element belongs to; invalid for model elements.</summary>
+    public ElementId OwnerViewId { get; internal set; } = ElementId.InvalidElementId;
+
+    public Parameter? get_Parameter(BuiltInParameter parameterId) => _parametros.FirstOrDefault(p => p.BuiltIn == parameterId);
+
+    /// <summary>The host's side: gives the element a parameter, as its family or template would.</summary>
+    public Parameter AddParameter(Parameter parameter)
+    {
+        _parametros.Add(parameter);
+        return parameter;
+    }
+
+    /// <summary>A copy under a new id, with its own copies of the parameters.</summary>
+    internal T Copiar<T>() where T : Element
+    {
+        var copia = (T)MemberwiseClone();
+        typeof(Element).GetField(nameof(_parametros), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .SetValue(copia, _parametros.Select(p => p.Copiar()).ToList());
+        return Document.AddElement(copia);
+    }
+}
+
+/// <summary>A type (family type, view type, text type...) that instances point at.</summary>
+public class ElementType : Element
+{
+    /// <summary>Revit refuses a name already taken by a type of the same kind.</summary>
+    public ElementType Duplicate(string name)
+    {
+        if (Document.Elementos.Any(e => e.GetType() == GetType() && e.Name == name))
+            throw new Autodesk.Revit.Exceptions.ArgumentException($"The name \"{name}\" is already in use.");
+        var copia = Copiar<ElementType>();
+        copia.Name = name;
+        return copia;
+    }
+}
+
+public enum StorageType { None, Integer, Double, String, ElementId }
+
+public class Definition
+{
+    internal Definition(string name) => Name = name;
+
+    public string Name { get; }
+}
+
+/// <summary>A stored value of an element; a read-only one refuses to be set, as in Revit.</summary>
+public class Parameter
+{
+    private object? _valor;
+
+    public Parameter(string name, StorageType storageType, BuiltInParameter builtIn = BuiltInParameter.INVALID, bool isReadOnly = false)
+    {
+        Definition = new Definition(name);
+        StorageType = storageType;
+        BuiltIn = builtIn;
+        IsReadOnly = isReadOnly;
+    }
+
+    public Definition Definition { get; }
+    public StorageType StorageType { get; }
+    public bool IsReadOnly { get; }
+    public bool HasValue => _valor is not null;
+    internal BuiltInParameter BuiltIn { get; }
+
+    public double AsDouble() => _valor is double d ? d : 0;
+    public int AsInteger() => _valor is int i ? i : 0;
+    public string? AsString() => _valor as string;
+    public ElementId AsElementId() => _valor as ElementId ?? ElementId.InvalidElementId;
+
+    public bool Set(double value) => Guardar(StorageType.Double, value);
+    public bool Set(int value) => Guardar(StorageType.Integer, value);
+    public bool Set(string value) => Guardar(StorageType.String, value);
+    public bool Set(ElementId value) => Guardar(StorageType.ElementId, value);
+
+    private bool Guardar(StorageType tipo, object valor)
+    {
+        if (IsReadOnly) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter is read-only.");
+        if (tipo != StorageType) return false;
+        _valor = valor;
+        return true;
+    }
+
+    internal Parameter Copiar() => (Parameter)MemberwiseClone();
 }
 
 /// <summary>The document's elements that pass every filter applied so far.</summary>
@@ -57,6 +164,9 @@ public class FilteredElementCollector : IEnumerable<Element>
 
     public FilteredElementCollector(Document document) => _elementos = document.Elementos;
 
+    /// <summary>Only the elements that belong to the view.</summary>
+    public FilteredElementCollector(Document document, ElementId viewId) => _elementos = document.Elementos.Where(e => e.OwnerViewId == viewId);
+
     /// <summary>Matches the class and its subclasses.</summary>
     public FilteredElementCollector OfClass(Type type)
     {
@@ -64,20 +174,14 @@ public class FilteredElementCollector : IEnumerable<Element>
         return this;
     }
 
+    public FilteredElementCollector WhereElementIsNotElementType()
+    {
+        _elementos = _elementos.Where(e => e is not ElementType);
+        return this;
+    }
+
     public IEnumerator<Element> GetEnumerator() => _elementos.ToList().GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-}
-
-public class View : Element
-{
-}
-
-public class ViewSheet : View
-{
-    public string SheetNumber { get; set; } = "";
-
-    public static ViewSheet Create(Document document, ElementId titleBlockTypeId)
-        => document.Adicionar(new ViewSheet { SheetNumber = "A" + (document.Elementos.OfType<ViewSheet>().Count() + 101) });
 }
 
 public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }

@@ -10,3 +10,8 @@ public class InvalidOperationException : ApplicationException
 {
     public InvalidOperationException(string message) : base(message) { }
 }
+
+public class ArgumentException : ApplicationException
+{
+    public ArgumentException(string message) : base(message) { }
+}

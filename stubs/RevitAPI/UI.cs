@@ -39,6 +39,24 @@ namespace Autodesk.Revit.UI
         public UIDocument(Document document) => Document = document;
 
         public Document Document { get; }
+
+        public View? ActiveView
+        {
+            get => Document.ActiveView;
+            set => Document.ActiveView = value;
+        }
+    }
+
+    public enum TaskDialogResult { None, Ok, Cancel, Close }
+
+    /// <summary>Revit's message box; the stand-in writes the message to the console.</summary>
+    public static class TaskDialog
+    {
+        public static TaskDialogResult Show(string title, string mainInstruction)
+        {
+            Console.WriteLine($"[{title}] {mainInstruction}");
+            return TaskDialogResult.Close;
+        }
     }
 
     /// <summary>The elements a failed command may hand back to Revit to highlight.</summary>

@@ -23,7 +23,7 @@ public class InicioTests
                 + "Vellaren.Commands.PDF.CortarPdfCommand, Vellaren.Commands.Utilidades.ExportarPdfExcelCommand",
             "Parâmetros: Vellaren.Commands.Parametros.CriarParametroCommand",
             "Utilidades: Vellaren.Commands.Utilidades.NumerarVagasCommand, Vellaren.Commands.Utilidades.LimparMeshIfcCommand, "
-                + "Vellaren.Commands.Niveis.DiagnosticoNiveisCommand, Vellaren.Commands.Niveis.AplicarPendenciaNivelCommand, "
+                + "Vellaren.Commands.Utilidades.ImportarTabelaExcelCommand, Vellaren.Commands.Niveis.DiagnosticoNiveisCommand, Vellaren.Commands.Niveis.AplicarPendenciaNivelCommand, "
                 + "Vellaren.Commands.Niveis.MoverNiveisAcimaCommand",
         }, ribbon);
     }

@@ -20,7 +20,6 @@ namespace Vellaren.Services.Utilidades
 
         public static List<IntervalNomeado> LerIntervalos(string caminhoXlsx)
         {
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
             var lista = new List<IntervalNomeado>();
             using var pkg = new ExcelPackage(new FileInfo(caminhoXlsx));
             var wb = pkg.Workbook;
@@ -58,7 +57,6 @@ namespace Vellaren.Services.Utilidades
         public static ResultadoImportacao Importar(Document doc, string caminhoXlsx,
             IntervalNomeado intervalo, ElementId viewIdExistente = null, double fatorEscala = 1.0)
         {
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
             try
             {
                 using var pkg = new ExcelPackage(new FileInfo(caminhoXlsx));

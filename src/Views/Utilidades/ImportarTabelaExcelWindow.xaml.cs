@@ -62,8 +62,8 @@ namespace Vellaren.Views.Utilidades
                     return;
                 }
 
-                // Drafting views are matched to ranges by exact name only; when two views share a
-                // name, the one enumerated last wins.
+                // Drafting views are matched to ranges by the name the import gives them (TAB_ and
+                // the range name); when two views share a name, the one enumerated last wins.
                 var viewsExistentes = new Dictionary<string, ElementId>();
                 foreach (var v in new FilteredElementCollector(_doc)
                     .OfClass(typeof(ViewDrafting))
@@ -83,7 +83,7 @@ namespace Vellaren.Views.Utilidades
                     // A range whose name already exists as a drafting view starts unchecked, so a
                     // plain import does not touch existing views unless the user opts in; new ones
                     // start checked.
-                    if (viewsExistentes.TryGetValue(iv.Nome, out var viewId))
+                    if (viewsExistentes.TryGetValue(iv.Nome.StartsWith("TAB_") ? iv.Nome : $"TAB_{iv.Nome}", out var viewId))
                     {
                         vm.Status = "Existente";
                         vm.ViewId = viewId;

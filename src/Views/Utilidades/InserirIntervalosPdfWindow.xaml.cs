@@ -16,7 +16,14 @@ namespace Vellaren.Views.Utilidades
         public string Nome    { get; set; } = "";
         public string Resumo  { get; set; } = "";
         public string Planilha { get; set; } = "";
-        public string Status  { get; set; } = "Nova";
+        private string _status = "Nova";
+        private ElementId _viewId;
+
+        public string Status
+        {
+            get => _status;
+            set { _status = value; OnChanged(nameof(Status)); OnChanged(nameof(CorStatus)); }
+        }
 
         /// <summary>
         /// Only the exact text "Existente" gets the amber brush; any other status is green. A new
@@ -27,7 +34,11 @@ namespace Vellaren.Views.Utilidades
                 ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(217, 119, 6))
                 : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(5, 150, 105));
 
-        public ElementId ViewId { get; set; }
+        public ElementId ViewId
+        {
+            get => _viewId;
+            set { _viewId = value; OnChanged(nameof(ViewId)); }
+        }
 
         public bool Selecionado
         {
