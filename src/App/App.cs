@@ -142,6 +142,15 @@ public class App : IExternalApplication
             ToolTip = "Cria parâmetros de projeto rapidamente — presets prontos (Bloco, Fase, Código...) ou personalizado."
         });
 
+        panelParametros.AddItem(new PushButtonData(
+            "PreencherParametro",
+            "Preencher\nParâmetro",
+            assemblyPath,
+            "Vellaren.Commands.Utilidades.PreencherParametroCommand")
+        {
+            ToolTip = "Preenche o mesmo valor em um parâmetro de todos os elementos selecionados, em lote."
+        });
+
         // Painel Utilidades
         var panelUtilidades = application.CreateRibbonPanel("Vellaren", "Utilidades");
         panelUtilidades.AddItem(new PushButtonData(

@@ -65,9 +65,9 @@ public partial class Document
     }
 }
 
-public class Element
+public partial class Element
 {
-    private readonly List<Parameter> _parametros = new();
+    private List<Parameter> _parametros = new();
 
     public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
     public Document Document { get; internal set; } = null!;
@@ -75,7 +75,32 @@ public class Element
     /// <summary>The view an annotation or detail element belongs to; invalid for model elements.</summary>
     public ElementId OwnerViewId { get; internal set; } = ElementId.InvalidElementId;
 
+    /// <summary>
+    /// The element's own parameters and those the project binds to its category: instance
+    /// bindings reach instances, type bindings reach types.
+    /// </summary>
+    public IList<Parameter> Parameters
+    {
+        get
+        {
+            if (Document is not null && Category is not null)
+            {
+                var it = Document.ParameterBindings.ForwardIterator();
+                while (it.MoveNext())
+                {
+                    var vinculo = (ElementBinding)it.Current;
+                    bool alcanca = vinculo is TypeBinding == this is ElementType && vinculo.Categories.Contains(Category);
+                    if (alcanca && _parametros.All(p => p.Definition != it.Key))
+                        _parametros.Add(new Parameter(it.Key));
+                }
+            }
+            return _parametros;
+        }
+    }
+
     public Parameter? get_Parameter(BuiltInParameter parameterId) => _parametros.FirstOrDefault(p => p.BuiltIn == parameterId);
+
+    public Parameter? LookupParameter(string name) => Parameters.FirstOrDefault(p => p.Definition.Name == name);
 
     /// <summary>The host's side: gives the element a parameter, as its family or template would.</summary>
     public Parameter AddParameter(Parameter parameter)
@@ -88,8 +113,7 @@ public class Element
     internal T Copiar<T>() where T : Element
     {
         var copia = (T)MemberwiseClone();
-        typeof(Element).GetField(nameof(_parametros), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-            .SetValue(copia, _parametros.Select(p => p.Copiar()).ToList());
+        copia._parametros = _parametros.Select(p => p.Copiar()).ToList();
         return Document.AddElement(copia);
     }
 }
@@ -108,33 +132,32 @@ public class ElementType : Element
     }
 }
 
-public enum StorageType { None, Integer, Double, String, ElementId }
-
-public class Definition
-{
-    internal Definition(string name) => Name = name;
-
-    public string Name { get; }
-}
-
 /// <summary>A stored value of an element; a read-only one refuses to be set, as in Revit.</summary>
 public class Parameter
 {
     private object? _valor;
 
+    /// <summary>The host's side: a built-in or family parameter.</summary>
     public Parameter(string name, StorageType storageType, BuiltInParameter builtIn = BuiltInParameter.INVALID, bool isReadOnly = false)
     {
-        Definition = new Definition(name);
+        Definition = new InternalDefinition(name);
         StorageType = storageType;
         BuiltIn = builtIn;
         IsReadOnly = isReadOnly;
+    }
+
+    /// <summary>A project parameter bound to the element's category.</summary>
+    internal Parameter(Definition definition)
+    {
+        Definition = definition;
+        StorageType = definition.StorageType;
     }
 
     public Definition Definition { get; }
     public StorageType StorageType { get; }
     public bool IsReadOnly { get; }
     public bool HasValue => _valor is not null;
-    internal BuiltInParameter BuiltIn { get; }
+    internal BuiltInParameter BuiltIn { get; } = BuiltInParameter.INVALID;
 
     public double AsDouble() => _valor is double d ? d : 0;
     public int AsInteger() => _valor is int i ? i : 0;

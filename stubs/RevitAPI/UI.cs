@@ -40,6 +40,8 @@ namespace Autodesk.Revit.UI
 
         public Document Document { get; }
 
+        public Autodesk.Revit.UI.Selection.Selection Selection { get; } = new();
+
         public View? ActiveView
         {
             get => Document.ActiveView;
@@ -173,5 +175,18 @@ namespace Autodesk.Revit.UI.Events
     /// </summary>
     internal static class NamespaceAnchor
     {
+    }
+}
+
+namespace Autodesk.Revit.UI.Selection
+{
+    /// <summary>The elements the user has selected in the open view.</summary>
+    public class Selection
+    {
+        private List<ElementId> _ids = new();
+
+        public ICollection<ElementId> GetElementIds() => new List<ElementId>(_ids);
+
+        public void SetElementIds(ICollection<ElementId> elementIds) => _ids = new List<ElementId>(elementIds);
     }
 }

@@ -21,7 +21,7 @@ public class InicioTests
             "Materiais: Vellaren.Commands.Materiais.MateriaisCommand",
             "Exportação: Vellaren.Commands.ExportarDWGCommand, Vellaren.Commands.Exportacao.RenomearPranchasCommand, "
                 + "Vellaren.Commands.PDF.CortarPdfCommand, Vellaren.Commands.Utilidades.ExportarPdfExcelCommand",
-            "Parâmetros: Vellaren.Commands.Parametros.CriarParametroCommand",
+            "Parâmetros: Vellaren.Commands.Parametros.CriarParametroCommand, Vellaren.Commands.Utilidades.PreencherParametroCommand",
             "Utilidades: Vellaren.Commands.Utilidades.NumerarVagasCommand, Vellaren.Commands.Utilidades.LimparMeshIfcCommand, "
                 + "Vellaren.Commands.Utilidades.ImportarTabelaExcelCommand, Vellaren.Commands.Niveis.DiagnosticoNiveisCommand, Vellaren.Commands.Niveis.AplicarPendenciaNivelCommand, "
                 + "Vellaren.Commands.Niveis.MoverNiveisAcimaCommand",
