@@ -9,6 +9,7 @@ namespace Autodesk.Revit.DB
         TEXT_SIZE = -1006100,
         TEXT_FONT = -1006101,
         TEXT_STYLE_BOLD = -1006102,
+        MATERIAL_ID_PARAM = -1001102,
     }
 
     public enum HorizontalTextAlignment { Left, Center, Right }

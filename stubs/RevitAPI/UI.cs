@@ -30,8 +30,43 @@ namespace Autodesk.Revit.UI
 
     public class UIApplication
     {
+        /// <summary>The running application: the one external events run in.</summary>
+        public UIApplication() => Atual = this;
+
+        internal static UIApplication? Atual { get; private set; }
+
         /// <summary>Null when no document is open.</summary>
         public UIDocument? ActiveUIDocument { get; set; }
+    }
+
+    public interface IExternalEventHandler
+    {
+        void Execute(UIApplication app);
+        string GetName();
+    }
+
+    public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
+
+    /// <summary>
+    /// Lets a modeless window ask Revit to run a handler. Revit runs it when it is next idle; with
+    /// no other work in the stand-in, that is at once.
+    /// </summary>
+    public class ExternalEvent : IDisposable
+    {
+        private readonly IExternalEventHandler _handler;
+
+        private ExternalEvent(IExternalEventHandler handler) => _handler = handler;
+
+        public static ExternalEvent Create(IExternalEventHandler handler) => new(handler);
+
+        public ExternalEventRequest Raise()
+        {
+            if (UIApplication.Atual is null) return ExternalEventRequest.Denied;
+            _handler.Execute(UIApplication.Atual);
+            return ExternalEventRequest.Accepted;
+        }
+
+        public void Dispose() { }
     }
 
     public class UIDocument

@@ -2,7 +2,7 @@
 // scale and per-element graphic overrides; nothing is drawn.
 namespace Autodesk.Revit.DB;
 
-public class View : Element
+public partial class View : Element
 {
     private readonly Dictionary<ElementId, OverrideGraphicSettings> _sobreposicoes = new();
     private string _nome = "";

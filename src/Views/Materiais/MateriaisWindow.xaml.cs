@@ -277,8 +277,10 @@ namespace Vellaren.Views.Materiais
             // does not rename the material and keeps the blank text in the box.
             if (string.IsNullOrEmpty(novoNome) || novoNome == _selecionado.Nome) return;
 
+            // The row is captured now: by the time the callback runs another row may be selected.
+            var row = _selecionado;
             _handler.AcaoAtual = MateriaisEventHandler.Acao.Renomear;
-            _handler.MaterialId = _selecionado.Id;
+            _handler.MaterialId = row.Id;
             _handler.NovoNome = novoNome;
             _handler.OnConcluido = (ok, _) => Dispatcher.Invoke(() =>
             {
@@ -286,7 +288,7 @@ namespace Vellaren.Views.Materiais
                 {
                     // The local row name is changed only after Revit reports success. On failure
                     // the text box keeps the typed name, but the row keeps the old one.
-                    _selecionado.Nome = novoNome;
+                    row.Nome = novoNome;
                     TxtStatus.Text = "Nome atualizado.";
                 }
             });
