@@ -10,6 +10,14 @@ namespace Autodesk.Revit.DB
         TEXT_FONT = -1006101,
         TEXT_STYLE_BOLD = -1006102,
         MATERIAL_ID_PARAM = -1001102,
+        DOOR_WIDTH = -1001301,
+        DOOR_HEIGHT = -1001300,
+        WINDOW_WIDTH = -1001303,
+        WINDOW_HEIGHT = -1001302,
+        INSTANCE_SILL_HEIGHT_PARAM = -1001361,
+        ALL_MODEL_TYPE_MARK = -1001405,
+        SYMBOL_NAME_PARAM = -1002001,
+        ELEM_TYPE_PARAM = -1002052,
     }
 
     public enum HorizontalTextAlignment { Left, Center, Right }
@@ -31,10 +39,9 @@ namespace Autodesk.Revit.DB
         public XYZ Coord { get; set; } = XYZ.Zero;
         public double Width { get; set; }
         public HorizontalTextAlignment HorizontalAlignment { get; set; }
-        public ElementId TypeId { get; private set; } = ElementId.InvalidElementId;
 
         public static TextNote Create(Document document, ElementId viewId, XYZ position, double width, string text, ElementId typeId)
-            => document.AddElement(new TextNote { OwnerViewId = viewId, Coord = position, Width = width, Text = text, TypeId = typeId });
+            => document.AddElement(new TextNote { OwnerViewId = viewId, Coord = position, Width = width, Text = text, TipoId = typeId });
     }
 
     public class CurveElement : Element
@@ -82,12 +89,10 @@ namespace Autodesk.Revit.DB
     {
         private IList<CurveLoop> _contornos = new List<CurveLoop>();
 
-        public ElementId TypeId { get; private set; } = ElementId.InvalidElementId;
-
         public IList<CurveLoop> GetBoundaries() => _contornos;
 
         public static FilledRegion Create(Document document, ElementId typeId, ElementId viewId, IList<CurveLoop> boundaries)
-            => document.AddElement(new FilledRegion { TypeId = typeId, OwnerViewId = viewId, _contornos = boundaries });
+            => document.AddElement(new FilledRegion { TipoId = typeId, OwnerViewId = viewId, _contornos = boundaries });
     }
 
     public enum GraphicsStyleType { Projection, Cut }
@@ -138,11 +143,10 @@ namespace Autodesk.Revit.DB
 
     public class ImageInstance : Element
     {
-        public ElementId TypeId { get; private set; } = ElementId.InvalidElementId;
         public XYZ Location { get; private set; } = XYZ.Zero;
 
         public static ImageInstance Create(Document document, View view, ElementId imageTypeId, ImagePlacementOptions placementOptions)
-            => document.AddElement(new ImageInstance { OwnerViewId = view.Id, TypeId = imageTypeId, Location = placementOptions.Location });
+            => document.AddElement(new ImageInstance { OwnerViewId = view.Id, TipoId = imageTypeId, Location = placementOptions.Location });
     }
 }
 

@@ -10,6 +10,8 @@ public class ElementId : IEquatable<ElementId>
     public static readonly ElementId InvalidElementId = new(-1L);
 
     public ElementId(long id) => Value = id;
+    public ElementId(BuiltInParameter parameterId) => Value = (long)parameterId;
+    public ElementId(BuiltInCategory categoryId) => Value = (long)categoryId;
 
     public long Value { get; }
 
@@ -74,6 +76,10 @@ public partial class Element
     public virtual string Name { get; set; } = "";
     /// <summary>The view an annotation or detail element belongs to; invalid for model elements.</summary>
     public ElementId OwnerViewId { get; internal set; } = ElementId.InvalidElementId;
+    /// <summary>The element's type; invalid for elements without one.</summary>
+    internal ElementId TipoId { get; set; } = ElementId.InvalidElementId;
+
+    public ElementId GetTypeId() => TipoId;
 
     /// <summary>
     /// The element's own parameters and those the project binds to its category: instance
@@ -154,6 +160,8 @@ public class Parameter
     }
 
     public Definition Definition { get; }
+    /// <summary>A built-in parameter's number, or the project parameter's element.</summary>
+    public ElementId Id => BuiltIn != BuiltInParameter.INVALID ? new ElementId(BuiltIn) : Definition.ElementoId;
     public StorageType StorageType { get; }
     public bool IsReadOnly { get; }
     public bool HasValue => _valor is not null;
@@ -224,6 +232,8 @@ public class Transaction : IDisposable
     public string Name { get; }
 
     public TransactionStatus GetStatus() => _status;
+
+    public bool HasStarted() => _status != TransactionStatus.Uninitialized;
 
     public TransactionStatus Start()
     {

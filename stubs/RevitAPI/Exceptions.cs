@@ -15,3 +15,8 @@ public class ArgumentException : ApplicationException
 {
     public ArgumentException(string message) : base(message) { }
 }
+
+public class ArgumentOutOfRangeException : ArgumentException
+{
+    public ArgumentOutOfRangeException(string message) : base(message) { }
+}

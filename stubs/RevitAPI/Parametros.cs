@@ -34,6 +34,8 @@ namespace Autodesk.Revit.DB
 
         public string Name { get; }
         internal abstract StorageType StorageType { get; }
+        /// <summary>The parameter element the project made when it bound this definition.</summary>
+        internal ElementId ElementoId { get; set; } = ElementId.InvalidElementId;
     }
 
     public class InternalDefinition : Definition
@@ -211,10 +213,23 @@ namespace Autodesk.Revit.DB
         public TypeBinding(CategorySet categories) : base(categories) { }
     }
 
+    /// <summary>The element a project parameter is known by, e.g. as a schedule field.</summary>
+    public class ParameterElement : Element
+    {
+    }
+
+    public class SharedParameterElement : ParameterElement
+    {
+        public Guid GuidValue { get; internal set; }
+    }
+
     /// <summary>The project parameters: each definition bound to categories.</summary>
     public class BindingMap
     {
+        private readonly Document _documento;
         private readonly List<(Definition Definicao, Binding Vinculo, ForgeTypeId? Grupo)> _vinculos = new();
+
+        internal BindingMap(Document documento) => _documento = documento;
 
         public int Size => _vinculos.Count;
 
@@ -224,6 +239,11 @@ namespace Autodesk.Revit.DB
         public bool Insert(Definition key, Binding item, ForgeTypeId groupTypeId)
         {
             if (_vinculos.Any(v => v.Definicao.Name == key.Name)) return false;
+            ParameterElement elemento = key is ExternalDefinition ext
+                ? new SharedParameterElement { GuidValue = ext.GUID }
+                : new ParameterElement();
+            elemento.Name = key.Name;
+            key.ElementoId = _documento.AddElement(elemento).Id;
             _vinculos.Add((key, item, groupTypeId));
             return true;
         }
@@ -255,7 +275,9 @@ namespace Autodesk.Revit.DB
 
     public partial class Document
     {
-        public BindingMap ParameterBindings { get; } = new();
+        private BindingMap? _parametrosDoProjeto;
+
+        public BindingMap ParameterBindings => _parametrosDoProjeto ??= new BindingMap(this);
         public Autodesk.Revit.ApplicationServices.Application Application { get; } = new();
     }
 }
@@ -288,5 +310,6 @@ namespace Autodesk.Revit.Creation
         public CategorySet NewCategorySet() => new();
         public InstanceBinding NewInstanceBinding(CategorySet categorySet) => new(categorySet);
         public TypeBinding NewTypeBinding(CategorySet categorySet) => new(categorySet);
+        public TypeBinding NewTypeBinding() => new(new CategorySet());
     }
 }

@@ -77,6 +77,13 @@ namespace Autodesk.Revit.UI
 
         public Autodesk.Revit.UI.Selection.Selection Selection { get; } = new();
 
+        /// <summary>Brings the element into view; the stand-in draws nothing, so nothing moves.</summary>
+        public void ShowElements(ElementId elementId)
+        {
+            if (Document.GetElement(elementId) is null)
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The element does not exist in the document.");
+        }
+
         public View? ActiveView
         {
             get => Document.ActiveView;

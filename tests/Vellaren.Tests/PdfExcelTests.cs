@@ -52,7 +52,7 @@ public class PdfExcelTests
         }
 
         var imagem = Assert.Single(new FilteredElementCollector(revit, prancha.Id).OfClass(typeof(ImageInstance)));
-        var tipo = (ImageType)revit.GetElement(((ImageInstance)imagem).TypeId)!;
+        var tipo = (ImageType)revit.GetElement(imagem.GetTypeId())!;
         Assert.Equal((pdf, 1), (tipo.Path, tipo.PageNumber));
     }
 

@@ -591,16 +591,16 @@ namespace Vellaren.Services.Esquadrias
 
         private static void GarantirParametro(Document doc, string nome)
         {
-            // Monta o conjunto de categorias OST_Doors e OST_Windows.
+            // Vincula o parâmetro aos tipos de OST_Doors e OST_Windows quando o projeto não o
+            // tem; CriarParametroService faz o vínculo dentro da transação aberta aqui.
             try
             {
-                var cats       = doc.Settings.Categories;
-                var typeBind   = doc.Application.Create.NewTypeBinding();
-                var catSet     = doc.Application.Create.NewCategorySet();
-                foreach (var bic in new[] { BuiltInCategory.OST_Doors, BuiltInCategory.OST_Windows })
-                {
-                    try { catSet.Insert(cats[bic]); } catch { }
-                }
+                if (Parametros.CriarParametroService.ParamJaExiste(doc, nome)) return;
+                using var tx = new Transaction(doc, "Criar parâmetro " + nome);
+                tx.Start();
+                var (ok, _) = Parametros.CriarParametroService.CriarParametro(doc, nome, "Texto",
+                    "Dados de Identidade", new List<string> { "Portas", "Janelas" }, instancia: false);
+                if (ok) tx.Commit(); else tx.RollBack();
             }
             catch { }
         }

@@ -1,5 +1,3 @@
-using Vellaren.Models.Esquadrias;
-
 namespace Vellaren.Services.Esquadrias
 {
     /// <summary>
@@ -40,9 +38,9 @@ namespace Vellaren.Services.Esquadrias
         /// </summary>
         public string ObterPrefixo(CategoriaEsquadria cat, MaterialEsquadria mat)
         {
-            // Porta and PortaAbrir2F are the only categories that take the material-based door
-            // branch.
-            bool ehPorta = cat == CategoriaEsquadria.Porta
+            // PortaAbrir1F and PortaAbrir2F are the only categories that take the material-based
+            // door branch.
+            bool ehPorta = cat == CategoriaEsquadria.PortaAbrir1F
                 || cat == CategoriaEsquadria.PortaAbrir2F;
 
             if (ehPorta)
@@ -61,10 +59,11 @@ namespace Vellaren.Services.Esquadrias
                 };
             }
 
-            // Porta and PortaAbrir2F already returned above, so only PortaCorrer with CortaFogo
-            // reaches this return. That combination gets PortaCortaFogo instead of PortaCorrer.
+            // PortaAbrir1F and PortaAbrir2F already returned above, so only PortaCorrer with
+            // CortaFogo reaches this return. That combination gets PortaCortaFogo instead of
+            // PortaCorrer.
             if (mat == MaterialEsquadria.CortaFogo &&
-                (cat == CategoriaEsquadria.Porta ||
+                (cat == CategoriaEsquadria.PortaAbrir1F ||
                  cat == CategoriaEsquadria.PortaAbrir2F ||
                  cat == CategoriaEsquadria.PortaCorrer))
             {
