@@ -18,6 +18,11 @@ namespace Autodesk.Revit.DB
         ALL_MODEL_TYPE_MARK = -1001405,
         SYMBOL_NAME_PARAM = -1002001,
         ELEM_TYPE_PARAM = -1002052,
+        ROOM_NAME = -1006920,
+        ROOM_NUMBER = -1006921,
+        VIEWER_BOUND_FAR_CLIPPING = -1007100,
+        VIEWER_BOUND_OFFSET_FAR = -1007101,
+        VIEW_REFERENCING_DETAIL = -1007102,
     }
 
     public enum HorizontalTextAlignment { Left, Center, Right }

@@ -19,6 +19,7 @@ public enum BuiltInCategory
     OST_Rooms = -2000160,
     OST_CurtainWallPanels = -2000170,
     OST_Views = -2000279,
+    OST_Viewports = -2000510,
     OST_Casework = -2001000,
     OST_PlumbingFixtures = -2001160,
     OST_Parking = -2001180,

@@ -14,6 +14,8 @@ public class ElementId : IEquatable<ElementId>
     public ElementId(BuiltInCategory categoryId) => Value = (long)categoryId;
 
     public long Value { get; }
+    /// <summary>The 32-bit form older Revit versions expose.</summary>
+    public int IntegerValue => (int)Value;
 
     public bool Equals(ElementId? other) => other is not null && other.Value == Value;
     public override bool Equals(object? obj) => Equals(obj as ElementId);
@@ -202,6 +204,12 @@ public class FilteredElementCollector : IEnumerable<Element>
     public FilteredElementCollector OfClass(Type type)
     {
         _elementos = _elementos.Where(type.IsInstanceOfType);
+        return this;
+    }
+
+    public FilteredElementCollector OfCategory(BuiltInCategory category)
+    {
+        _elementos = _elementos.Where(e => e.Category?.Id.Value == (long)category);
         return this;
     }
 

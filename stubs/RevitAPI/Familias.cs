@@ -29,8 +29,20 @@ public class RevitLinkInstance : Element
 {
     private readonly Document? _documento;
 
-    /// <summary>The host's side: a link to that document, or an unloaded link when null.</summary>
-    public RevitLinkInstance(Document? linkDocument) => _documento = linkDocument;
+    private readonly Transform _posicao;
+
+    /// <summary>
+    /// The host's side: a link to that document (null: not loaded), placed by the transform
+    /// (none: at the origin).
+    /// </summary>
+    public RevitLinkInstance(Document? linkDocument, Transform? placement = null)
+    {
+        _documento = linkDocument;
+        _posicao = placement ?? Transform.Identity;
+    }
 
     public Document? GetLinkDocument() => _documento;
+
+    /// <summary>Maps the linked file's coordinates into the host's.</summary>
+    public Transform GetTotalTransform() => new(_posicao);
 }

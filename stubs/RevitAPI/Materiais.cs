@@ -65,10 +65,6 @@ public partial class View
     public void DisableTemporaryViewMode(TemporaryViewMode mode) => _isolados = null;
 }
 
-public class View3D : View
-{
-}
-
 public enum ImageFileType { BMP, JPEGLossless, PNG }
 public enum ExportRange { VisibleRegionOfCurrentView, CurrentView, SetOfViews }
 

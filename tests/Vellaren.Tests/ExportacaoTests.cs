@@ -5,6 +5,7 @@ using netDxf.Objects;
 using Vellaren.Services.Export;
 using Xunit;
 using DxfLine = netDxf.Entities.Line;
+using Viewport = netDxf.Entities.Viewport;
 
 namespace Vellaren.Tests;
 

@@ -813,7 +813,7 @@ public class ElevacoesService
         int dir, RevitLinkInstance inst, Document linkDoc, string numero, string nome)
     {
         if (p.NomeSequencial)
-            return $"{p.PrefixoSeq}{contador++.ToString().PadLeft(p.NumDigitos, '0')}";
+            return $"{p.Elev.Prefixo}{contador++.ToString().PadLeft(p.NumDigitos, '0')}";
 
         string nomeLink = "";
         // For the main document inst is null, so the host title is used.
