@@ -23,6 +23,18 @@ namespace Autodesk.Revit.DB
         VIEWER_BOUND_FAR_CLIPPING = -1007100,
         VIEWER_BOUND_OFFSET_FAR = -1007101,
         VIEW_REFERENCING_DETAIL = -1007102,
+        LEVEL_PARAM = -1007200,
+        FAMILY_LEVEL_PARAM = -1007201,
+        GROUP_LEVEL = -1007202,
+        WALL_BASE_CONSTRAINT = -1001107,
+        WALL_HEIGHT_TYPE = -1001108,
+        WALL_TOP_OFFSET = -1001109,
+        WALL_BASE_OFFSET = -1001110,
+        WALL_USER_HEIGHT_PARAM = -1001111,
+        STAIRS_BASE_LEVEL_PARAM = -1007300,
+        STAIRS_TOP_LEVEL_PARAM = -1007301,
+        STAIRS_ACTUAL_RISER_HEIGHT = -1007302,
+        STAIRS_ACTUAL_TREAD_DEPTH = -1007303,
     }
 
     public enum HorizontalTextAlignment { Left, Center, Right }
@@ -160,7 +172,7 @@ namespace Autodesk.Revit.Creation
     using Autodesk.Revit.DB;
 
     /// <summary>Revit's factory for elements made through <c>Document.Create</c>.</summary>
-    public class Document
+    public partial class Document
     {
         private readonly Autodesk.Revit.DB.Document _documento;
 

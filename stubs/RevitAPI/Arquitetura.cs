@@ -1,10 +1,8 @@
 // Stand-in for Revit's API (levels and rooms), not Revit itself.
 namespace Autodesk.Revit.DB
 {
-    public class Level : Element
+    public partial class Level : Element
     {
-        /// <summary>Feet above the project origin.</summary>
-        public double Elevation { get; set; }
     }
 
     public class SpatialElement : Element

@@ -226,7 +226,7 @@ public class FilteredElementCollector : IEnumerable<Element>
 public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }
 
 /// <summary>Changes to a document are made between Start and Commit; one at a time per document.</summary>
-public class Transaction : IDisposable
+public partial class Transaction : IDisposable
 {
     private readonly Document _documento;
     private TransactionStatus _status = TransactionStatus.Uninitialized;
@@ -251,9 +251,24 @@ public class Transaction : IDisposable
         return _status = TransactionStatus.Started;
     }
 
-    public TransactionStatus Commit() => Encerrar(TransactionStatus.Committed);
+    /// <summary>Refused, with the moved levels put back, when a move left a wall with no height.</summary>
+    public TransactionStatus Commit()
+    {
+        if (_status == TransactionStatus.Started && NiveisMovidos.Count > 0 && ParedeSemAltura() is Wall parede)
+        {
+            RollBack();
+            throw new Autodesk.Revit.Exceptions.InvalidOperationException(
+                $"The wall {parede.Id} would have a height of zero or less.");
+        }
+        NiveisMovidos.Clear();
+        return Encerrar(TransactionStatus.Committed);
+    }
 
-    public TransactionStatus RollBack() => Encerrar(TransactionStatus.RolledBack);
+    public TransactionStatus RollBack()
+    {
+        DesfazerNiveis();
+        return Encerrar(TransactionStatus.RolledBack);
+    }
 
     private TransactionStatus Encerrar(TransactionStatus status)
     {

@@ -74,7 +74,7 @@ public partial class View : Element
 
 public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, Section, ThreeD, DraftingView, DrawingSheet, Schedule }
 
-public class ViewPlan : View
+public partial class ViewPlan : View
 {
     public Level? GenLevel { get; private set; }
 

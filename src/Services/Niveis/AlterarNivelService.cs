@@ -35,7 +35,7 @@ namespace Vellaren.Services.Niveis
                 // O nível acima é estimado pela ORDEM dos níveis (índice na lista
                 // de elevações) em vez de comparar cotas — comparar cotas em
                 // milímetro cria falso-positivo com níveis muito próximos.
-                var niveisOrdenados = Vellaren.Services.Engenheiro.DiagnosticoNiveisService
+                var niveisOrdenados = DiagnosticoNiveisService
                                               .ColetarNiveis(doc);
                 // If the level is not in the ordered list, the index is -1. Both neighbours are
                 // then null, and only the plans of the level itself are widened.
@@ -244,7 +244,7 @@ namespace Vellaren.Services.Niveis
 
             try
             {
-                var niveisOrdenados = Vellaren.Services.Engenheiro.DiagnosticoNiveisService
+                var niveisOrdenados = DiagnosticoNiveisService
                                               .ColetarNiveis(doc);
                 int idx = niveisOrdenados.FindIndex(l => l.Id == nivelInicial.Id);
                 if (idx < 0)
