@@ -10,6 +10,7 @@ namespace Autodesk.Revit.DB
         TEXT_FONT = -1006101,
         TEXT_STYLE_BOLD = -1006102,
         MATERIAL_ID_PARAM = -1001102,
+        ALL_MODEL_MARK = -1001203,
         DOOR_WIDTH = -1001301,
         DOOR_HEIGHT = -1001300,
         WINDOW_WIDTH = -1001303,

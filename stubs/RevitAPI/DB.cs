@@ -289,3 +289,11 @@ public partial class Document
 {
     internal Transaction? TransacaoAberta { get; set; }
 }
+
+/// <summary>What a pick returns: the element clicked.</summary>
+public class Reference
+{
+    public Reference(ElementId elementId) => ElementId = elementId;
+
+    public ElementId ElementId { get; }
+}

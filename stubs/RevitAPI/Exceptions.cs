@@ -20,3 +20,9 @@ public class ArgumentOutOfRangeException : ArgumentException
 {
     public ArgumentOutOfRangeException(string message) : base(message) { }
 }
+
+/// <summary>The user cancelled an operation, pressing ESC while picking, say.</summary>
+public class OperationCanceledException : ApplicationException
+{
+    public OperationCanceledException(string message) : base(message) { }
+}

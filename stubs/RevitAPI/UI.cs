@@ -71,7 +71,11 @@ namespace Autodesk.Revit.UI
 
     public class UIDocument
     {
-        public UIDocument(Document document) => Document = document;
+        public UIDocument(Document document)
+        {
+            Document = document;
+            Selection.Documento = document;
+        }
 
         public Document Document { get; }
 
@@ -222,10 +226,44 @@ namespace Autodesk.Revit.UI.Events
 
 namespace Autodesk.Revit.UI.Selection
 {
-    /// <summary>The elements the user has selected in the open view.</summary>
+    public enum ObjectType { Nothing, Element, PointOnElement, Edge, Face }
+
+    public interface ISelectionFilter
+    {
+        bool AllowElement(Element elem);
+        bool AllowReference(Reference reference, XYZ position);
+    }
+
+    /// <summary>
+    /// The elements the user has selected in the open view, and the clicks the user makes when
+    /// asked to pick: the host queues them, as a mouse would deliver them.
+    /// </summary>
     public class Selection
     {
         private List<ElementId> _ids = new();
+        private readonly Queue<ElementId> _cliques = new();
+
+        /// <summary>The host's side: the elements the user will click, in order; then ESC.</summary>
+        public void EnqueuePicks(IEnumerable<ElementId> elementIds)
+        {
+            foreach (var id in elementIds) _cliques.Enqueue(id);
+        }
+
+        /// <summary>
+        /// The next click on an element the filter allows; clicks the filter refuses do nothing,
+        /// as in Revit. ESC (no more clicks) throws OperationCanceledException.
+        /// </summary>
+        public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt)
+        {
+            while (_cliques.Count > 0)
+            {
+                var id = _cliques.Dequeue();
+                if (Documento?.GetElement(id) is Element e && selectionFilter.AllowElement(e)) return new Reference(id);
+            }
+            throw new Autodesk.Revit.Exceptions.OperationCanceledException("The user cancelled the pick.");
+        }
+
+        internal Document? Documento { get; set; }
 
         public ICollection<ElementId> GetElementIds() => new List<ElementId>(_ids);
 
