@@ -26,6 +26,8 @@ public class XYZ
     public static XYZ operator *(XYZ a, double f) => new(a.X * f, a.Y * f, a.Z * f);
     public static XYZ operator -(XYZ a) => new(-a.X, -a.Y, -a.Z);
 
+    public XYZ Negate() => -this;
+
     public double DotProduct(XYZ other) => X * other.X + Y * other.Y + Z * other.Z;
     public XYZ CrossProduct(XYZ other) => new(Y * other.Z - Z * other.Y, Z * other.X - X * other.Z, X * other.Y - Y * other.X);
 
@@ -63,6 +65,9 @@ public class CurveLoop : IEnumerable<Curve>
     private readonly List<Curve> _curvas = new();
 
     public void Append(Curve curve) => _curvas.Add(curve);
+
+    /// <summary>Open unless the last curve ends where the first begins.</summary>
+    public bool IsOpen() => _curvas.Count == 0 || _curvas[^1].GetEndPoint(1).DistanceTo(_curvas[0].GetEndPoint(0)) > 1e-6;
 
     public IEnumerator<Curve> GetEnumerator() => _curvas.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -76,7 +76,6 @@ public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, Section, Th
 
 public partial class ViewPlan : View
 {
-    public Level? GenLevel { get; private set; }
 
     /// <summary>A floor or ceiling plan of the level, as the view family type says.</summary>
     public static ViewPlan Create(Document document, ElementId viewFamilyTypeId, ElementId levelId)
@@ -236,7 +235,7 @@ public class ViewFamilyType : ElementType
 }
 
 /// <summary>How one element is drawn in one view, set piece by piece.</summary>
-public class OverrideGraphicSettings
+public partial class OverrideGraphicSettings
 {
     public Color? ProjectionLineColor { get; private set; }
     public Color? SurfaceForegroundPatternColor { get; private set; }

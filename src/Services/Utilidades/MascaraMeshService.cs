@@ -477,14 +477,14 @@ namespace Vellaren.Services.Utilidades
         // ── Encontra tipo de mascara carregado no projeto ─────────────────────
         private static FilledRegionType EncontrarTipoMascara(Document doc)
         {
-            // The first fill type whose name contains any term wins, case-insensitively. Collector
-            // order decides among several matches.
+            // The first fill type whose name contains any term wins, ignoring case and accents, so
+            // "Região de Máscara" matches. Collector order decides among several matches.
             string[] termos = { "mascara", "mask", "opaco", "masking" };
             return new FilteredElementCollector(doc)
                 .OfClass(typeof(FilledRegionType))
                 .Cast<FilledRegionType>()
-                .FirstOrDefault(t => termos.Any(k =>
-                    t.Name.IndexOf(k, StringComparison.OrdinalIgnoreCase) >= 0));
+                .FirstOrDefault(t => termos.Any(k => System.Globalization.CultureInfo.InvariantCulture.CompareInfo.IndexOf(
+                    t.Name, k, System.Globalization.CompareOptions.IgnoreCase | System.Globalization.CompareOptions.IgnoreNonSpace) >= 0));
         }
     }
 }
