@@ -36,6 +36,7 @@ foreach (var addin in XDocument.Load(manifesto).Root!.Elements("AddIn"))
             {
                 Type? tipo = Assembly.LoadFrom(item.AssemblyName).GetType(item.ClassName);
                 bool ok = tipo is not null && typeof(IExternalCommand).IsAssignableFrom(tipo);
+                if (!ok) falhas++;
                 string texto = item.ItemText.Replace('\n', ' ');
                 Console.WriteLine($"    [{item.Name}] {texto} -> {item.ClassName}{(ok ? "" : "  (classe ausente)")}");
             }
