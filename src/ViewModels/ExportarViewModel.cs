@@ -175,12 +175,7 @@ namespace Vellaren.ViewModels
             }
         }
 
-        private static string Sanitizar(string nome)
-        {
-            foreach (char c in Path.GetInvalidFileNameChars())
-                nome = nome.Replace(c.ToString(), "");
-            return nome.Trim();
-        }
+        private static string Sanitizar(string nome) => ExportDWGService.Sanitizar(nome);
 
         private void Notify(string n) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
     }

@@ -213,7 +213,7 @@ namespace Vellaren.Services.Export
                 System.Windows.Threading.DispatcherPriority.Background);
         }
 
-        private static string Sanitizar(string nome)
+        internal static string Sanitizar(string nome)
         {
             foreach (char c in Path.GetInvalidFileNameChars())
                 nome = nome.Replace(c.ToString(), "");
