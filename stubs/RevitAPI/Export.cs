@@ -63,18 +63,22 @@ public partial class Document
         var folha = Folha(views);
         string texto = $"{folha.SheetNumber} - {folha.Name}";
         if (options is DXFExportOptions)
-            File.WriteAllText(Path.Combine(folder, name + ".dxf"), DxfDaFolha(texto));
-        else
-            // Only DWG's version tag (AC1032 is 2018) leads; the drawing itself is not encoded.
-            File.WriteAllText(Path.Combine(folder, name + ".dwg"), "AC1032\n" + texto + "\n");
-        return true;
+            return Gravar(() => File.WriteAllText(Path.Combine(folder, name + ".dxf"), DxfDaFolha(texto)));
+        // Only DWG's version tag (AC1032 is 2018) leads; the drawing itself is not encoded.
+        return Gravar(() => File.WriteAllText(Path.Combine(folder, name + ".dwg"), "AC1032\n" + texto + "\n"));
     }
 
     public bool Export(string folder, IList<ElementId> viewIds, PDFExportOptions options)
     {
         var folha = Folha(viewIds);
-        File.WriteAllBytes(Path.Combine(folder, options.FileName + ".pdf"), PdfDaFolha($"{folha.SheetNumber} - {folha.Name}"));
-        return true;
+        return Gravar(() => File.WriteAllBytes(Path.Combine(folder, options.FileName + ".pdf"), PdfDaFolha($"{folha.SheetNumber} - {folha.Name}")));
+    }
+
+    /// <summary>An output file that cannot be written (locked, or a folder of that name) makes the export answer false.</summary>
+    private static bool Gravar(Action gravar)
+    {
+        try { gravar(); return true; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return false; }
     }
 
     private ViewSheet Folha(IEnumerable<ElementId> views)

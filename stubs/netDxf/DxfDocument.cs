@@ -28,7 +28,7 @@ namespace netDxf
         }
 
         public DxfVersion Version { get; set; }
-        /// <summary>The path the document was loaded from or last saved to.</summary>
+        /// <summary>The file name, without folder or extension, the document was loaded from or last saved to.</summary>
         public string? Name { get; set; }
 
         public TableObjects<Layer> Layers { get; } = new();
@@ -44,14 +44,14 @@ namespace netDxf
         public static DxfDocument Load(string file)
         {
             var doc = LeitorDxf.Ler(File.ReadAllLines(file));
-            doc.Name = file;
+            doc.Name = Path.GetFileNameWithoutExtension(file);
             return doc;
         }
 
         public void Save(string file)
         {
             using (var w = new DxfEscritor(file)) EscritorDxf.Escrever(this, w);
-            Name = file;
+            Name = Path.GetFileNameWithoutExtension(file);
         }
 
         private static readonly Dictionary<DxfVersion, string> CodigosVersao = new()

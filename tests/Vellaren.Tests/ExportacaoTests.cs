@@ -80,6 +80,35 @@ public class ExportacaoTests
         Assert.Equal(1000 + 100000, XDaLinha(doc, 1));
     }
 
+    [Fact]
+    public void Prancha_so_com_linha_horizontal_ocupa_seu_lugar()
+    {
+        var plana = new DxfDocument(netDxf.Header.DxfVersion.AutoCad2013);
+        plana.Blocks[netDxf.Blocks.Block.ModelSpace.Name]!.Entities.Add(new DxfLine(new Vector3(0, 0, 0), new Vector3(1000, 0, 0)));
+        string caminho = Path.Combine(_pasta, "A100.dxf");
+        plana.Save(caminho);
+        var entradas = new[] { Entrada(caminho, "A100 - Eixo"), Entrada(PranchaDxf("A101", 0, 800), "A101 - Planta") };
+        string saida = Path.Combine(_pasta, "consolidado.dxf");
+
+        Assert.Empty(new DxfConsolidatorService().Consolidar(entradas, saida));
+
+        Assert.Equal(1000 + 100000, XDaLinha(DxfDocument.Load(saida), 1));
+    }
+
+    [Fact]
+    public void Imagem_de_caminho_relativo_aponta_para_a_pasta_da_prancha()
+    {
+        var fonte = new DxfDocument(netDxf.Header.DxfVersion.AutoCad2013);
+        fonte.ImageDefinitions.Add(new ImageDefinition("logo", Path.Combine("img", "logo.png"), 100, 1, 50, 1, ImageResolutionUnits.NoUnits));
+        string caminho = Path.Combine(_pasta, "A101.dxf");
+        fonte.Save(caminho);
+        string saida = Path.Combine(Directory.CreateDirectory(Path.Combine(_pasta, "saida")).FullName, "consolidado.dxf");
+
+        new DxfConsolidatorService().Consolidar(new[] { Entrada(caminho, "A101 - Planta") }, saida);
+
+        Assert.Equal(Path.Combine(_pasta, "img", "logo.png"), DxfDocument.Load(saida).ImageDefinitions["logo"]!.File);
+    }
+
     private static Document DocumentoComPranchas(params string[] nomes)
     {
         var doc = new Document();
@@ -114,5 +143,23 @@ public class ExportacaoTests
         Assert.Equal(new[] { "A101 - Planta.pdf", "A102 - Corte.pdf" },
             Directory.GetFiles(_pasta, "*.pdf").Select(Path.GetFileName).Order());
         Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(_pasta, "A101 - Planta.pdf")));
+    }
+
+    [Fact]
+    public void Prancha_cujo_arquivo_nao_pode_ser_gravado_e_relatada()
+    {
+        var doc = DocumentoComPranchas("Planta", "Corte");
+        var sheets = new ExportDWGService(doc).GetAllSheets();
+        // A folder holding the first sheet's file name keeps that file from being written.
+        Directory.CreateDirectory(Path.Combine(_pasta, "A101 - Planta.pdf"));
+        Directory.CreateDirectory(Path.Combine(_pasta, "A101 - Planta.dwg"));
+        var nomes = sheets.Select(s => $"{s.SheetNumber} - {s.Name}").ToList();
+
+        var errosPdf = new ExportPDFService(doc).ExportarIndividual(sheets.Zip(nomes).ToList(), _pasta);
+        var errosDwg = new ExportDWGService(doc).ExportarIndividual(sheets, _pasta, nomes);
+
+        Assert.StartsWith("A101 - Planta", Assert.Single(errosPdf));
+        Assert.StartsWith("A101 - Planta", Assert.Single(errosDwg));
+        Assert.True(File.Exists(Path.Combine(_pasta, "A102 - Corte.pdf")));
     }
 }

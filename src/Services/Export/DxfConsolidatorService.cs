@@ -120,7 +120,7 @@ namespace Vellaren.Services.Export
                 {
                     // Order matters here: layers, styles and blocks must exist in the output
                     // before cloned entities and inserts refer to them.
-                    CopiarRecursos(docFonte, docSaida);
+                    CopiarRecursos(docFonte, docSaida, Path.GetDirectoryName(Path.GetFullPath(prancha.CaminhoDxf)));
                     CopiarModelSpace(docFonte, docSaida, offsetsX[i]);
                     // A failure part-way through can leave this sheet's model-space entities in
                     // place without a layout; the error is logged and the loop goes on.
@@ -245,7 +245,7 @@ namespace Vellaren.Services.Export
         // CÓPIA DE RECURSOS (layers, linetypes, blocos, estilos)
         // ===================================================================
 
-        private static void CopiarRecursos(DxfDocument fonte, DxfDocument saida)
+        private static void CopiarRecursos(DxfDocument fonte, DxfDocument saida, string? pastaFonte)
         {
             foreach (var layer in fonte.Layers)
                 if (!saida.Layers.Contains(layer.Name))
@@ -279,11 +279,8 @@ namespace Vellaren.Services.Export
                     string filePath = imgDef.File;
                     // A relative image path is resolved against the folder of the source DXF,
                     // because the output file may sit in a different folder.
-                    if (!Path.IsPathRooted(filePath) && fonte.Name?.Length > 0)
-                    {
-                        string? dir = Path.GetDirectoryName(fonte.Name);
-                        if (dir != null) filePath = Path.GetFullPath(Path.Combine(dir, filePath));
-                    }
+                    if (!Path.IsPathRooted(filePath) && pastaFonte != null)
+                        filePath = Path.GetFullPath(Path.Combine(pastaFonte, filePath));
 
                     var novoImgDef = new ImageDefinition(
                         imgDef.Name, filePath,
@@ -462,11 +459,10 @@ namespace Vellaren.Services.Export
             public double CenterX => (MinX + MaxX) / 2;
             public double CenterY => (MinY + MaxY) / 2;
             /// <summary>
-            /// Empty() starts with Min above Max, so IsValid stays false until at least two
-            /// distinct points on each axis are added. A single point or a zero-width box counts as
-            /// invalid.
+            /// Empty() starts with Min above Max, so IsValid stays false until a point is added. A
+            /// single point or a flat line is valid, with zero width or height.
             /// </summary>
-            public bool IsValid => MinX < MaxX && MinY < MaxY;
+            public bool IsValid => MinX <= MaxX && MinY <= MaxY;
 
             public static BBox Empty => new BBox { MinX = double.MaxValue, MinY = double.MaxValue, MaxX = double.MinValue, MaxY = double.MinValue };
 

@@ -76,8 +76,8 @@ namespace Vellaren.Services.Export
             var erros = new List<string>();
 
             // This is a fixed shared temp folder. Old .dxf files are cleared first so a file from
-            // an earlier run is not mistaken for this run's output; a locked file is simply left
-            // there.
+            // an earlier run is not mistaken for this run's output; a locked file is left there,
+            // and its write time is kept so that it only counts once an export rewrites it.
             var pastaTemp = Path.Combine(Path.GetTempPath(), "VellarenDXF");
             Directory.CreateDirectory(pastaTemp);
 
@@ -85,6 +85,8 @@ namespace Vellaren.Services.Export
             {
                 try { File.Delete(arquivo); } catch { }
             }
+            var antigos = Directory.GetFiles(pastaTemp, "*.dxf")
+                .ToDictionary(f => f, File.GetLastWriteTimeUtc, StringComparer.OrdinalIgnoreCase);
 
             var opcoesDxf = ObterOpcoesDxf(nomeConfiguracao);
             var entradas = new List<DxfConsolidatorService.EntradaPrancha>();
@@ -116,7 +118,8 @@ namespace Vellaren.Services.Export
                     // still produce no file.
                     var dxfPath = Path.Combine(pastaTemp, nome + ".dxf");
 
-                    if (File.Exists(dxfPath))
+                    if (File.Exists(dxfPath) &&
+                        (!antigos.TryGetValue(dxfPath, out var antes) || File.GetLastWriteTimeUtc(dxfPath) != antes))
                     {
                         entradas.Add(new DxfConsolidatorService.EntradaPrancha
                         {
@@ -190,11 +193,12 @@ namespace Vellaren.Services.Export
                 {
                     var viewIds = new List<ElementId> { sheet.Id };
 
-                    _doc.Export(
+                    if (!_doc.Export(
                         pastaDestino,
                         nome,
                         viewIds,
-                        opcoesDwg);
+                        opcoesDwg))
+                        erros.Add($"{nome}: DWG não gerado.");
                 }
                 catch (Exception ex)
                 {

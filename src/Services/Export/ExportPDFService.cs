@@ -33,7 +33,9 @@ namespace Vellaren.Services.Export
                     // each export.
                     var opcoes = CriarOpcoes();
                     opcoes.FileName = nome;
-                    _doc.Export(pastaDestino, new List<ElementId> { sheet.Id }, opcoes);
+                    // Export answers false, without throwing, when the file is not written.
+                    if (!_doc.Export(pastaDestino, new List<ElementId> { sheet.Id }, opcoes))
+                        erros.Add($"{nome}: PDF não gerado.");
                 }
                 catch (Exception ex)
                 {
