@@ -7,12 +7,18 @@ public partial class View : Element
     private readonly Dictionary<ElementId, OverrideGraphicSettings> _sobreposicoes = new();
     private string _nome = "";
 
-    /// <summary>Revit refuses a name that another view of the same kind already has.</summary>
+    /// <summary>
+    /// Revit refuses a name that another view of the same kind already has, and one that holds
+    /// any of \ : { } [ ] | ; &lt; &gt; ? ` ~. Braces are let through here, so that a test can
+    /// build the views Revit names itself, such as "{3D}".
+    /// </summary>
     public override string Name
     {
         get => _nome;
         set
         {
+            if (value.IndexOfAny(@"\:[]|;<>?`~".ToCharArray()) >= 0)
+                throw new Autodesk.Revit.Exceptions.ArgumentException($"The name \"{value}\" holds a character that names cannot hold.");
             if (Document is not null && this is not ViewSheet && Document.Elementos.Any(e => e != this
                     && e.GetType() == GetType() && ((View)e).ViewType == ViewType && e.Name == value))
                 throw new Autodesk.Revit.Exceptions.ArgumentException($"The name \"{value}\" is already in use.");

@@ -107,6 +107,39 @@ public class ElevacoesTests
         Assert.Equal(4.36 * M, leste.Max.X - leste.Min.X, 6);
     }
 
+    [Fact]
+    public void Vista_de_vinculo_sem_numeracao_sequencial_leva_o_nome_do_vinculo()
+    {
+        var vinculado = new Document { Title = "Arquitetura" };
+        var nivelVinculo = vinculado.AddElement(new Level { Name = "Térreo", Elevation = 0 });
+        var sala = Ambiente(vinculado, nivelVinculo, "01", "Sala", 0, 0, 5, 4);
+        var link = _doc.AddElement(new RevitLinkInstance(vinculado) { Name = "Arquitetura.rvt : 2 : <Não compartilhado>" });
+        var p = Parametros((sala, link, vinculado));
+        p.NomeSequencial = false;
+
+        new ElevacoesService().Executar(_doc, p);
+
+        Assert.Equal("INT - Arquitetura.rvt  2  Não compartilhado - 01 - Sala - A", Elevacoes()[0].Name);
+    }
+
+    [Fact]
+    public void Cortes_da_bancada_sao_verticais_um_em_x_e_outro_em_y()
+    {
+        var tipoCorte = _doc.AddElement(new ViewFamilyType { Name = "Corte", ViewFamily = ViewFamily.Section });
+        var bancada = _doc.AddElement(new Element { Name = "Bancada",
+            BoundingBox = new BoundingBoxXYZ { Min = new XYZ(0, 0, 0), Max = new XYZ(2 * M, 0.6 * M, 0.9 * M) } });
+        var p = Parametros();
+        p.Bancada = new BancadaParams { Criar = true, Elementos = { bancada }, SectionTypeId = tipoCorte.Id };
+
+        new ElevacoesService().Executar(_doc, p);
+
+        var cortes = new FilteredElementCollector(_doc).OfClass(typeof(ViewSection)).Cast<ViewSection>()
+            .Select(v => v.CropBox.Transform).ToList();
+        Assert.Equal(2, cortes.Count);
+        Assert.All(cortes, t => Assert.Equal(1, t.BasisY.Z, 6));
+        Assert.Equal((1, 1), (cortes[0].BasisX.X, cortes[1].BasisX.Y), new Tolerancia());
+    }
+
     private class Tolerancia : IEqualityComparer<(double, double)>
     {
         public bool Equals((double, double) a, (double, double) b) => Math.Abs(a.Item1 - b.Item1) < 1e-6 && Math.Abs(a.Item2 - b.Item2) < 1e-6;

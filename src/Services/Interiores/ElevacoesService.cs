@@ -523,10 +523,8 @@ public class ElevacoesService
             txSheet.Commit();
         }
 
-        // This counts four views per room that got through its try block, whether or not
-        // elevations were requested or any plan was made; it is not a count of the views actually
-        // created.
-        return (totalCriados * 4, totalErros, erros);
+        // The count is of the views actually created: plans, elevations and casework views.
+        return (vistasCriadas.Count, totalErros, erros);
     }
 
     // ── Planta baixa ──────────────────────────────────────────────────────────
@@ -606,8 +604,9 @@ public class ElevacoesService
 
             if (!transversal)
             {
-                // Corte longitudinal
-                t = Transform.CreateRotation(XYZ.BasisZ, 0);
+                // Corte longitudinal: turning the axes 90° about X makes the view's Y the model's
+                // Z, so the cut is vertical and the view looks along model Y.
+                t = Transform.CreateRotation(XYZ.BasisX, Math.PI / 2);
                 t.Origin = new XYZ(midX, midY, midZ);
                 sectionBox = new BoundingBoxXYZ
                 {
@@ -618,7 +617,7 @@ public class ElevacoesService
             else
             {
                 // Corte transversal: girado 90°
-                t = Transform.CreateRotation(XYZ.BasisZ, Math.PI / 2);
+                t = Transform.CreateRotation(XYZ.BasisZ, Math.PI / 2) * Transform.CreateRotation(XYZ.BasisX, Math.PI / 2);
                 t.Origin = new XYZ(midX, midY, midZ);
                 sectionBox = new BoundingBoxXYZ
                 {
@@ -827,6 +826,10 @@ public class ElevacoesService
 
     private static void SetViewName(View vista, string nome)
     {
+        // Revit refuses these characters in view names; a link's name such as
+        // "Arquitetura.rvt : 2 : <Não compartilhado>" holds some of them.
+        foreach (char c in @"\:{}[]|;<>?`~")
+            nome = nome.Replace(c.ToString(), "");
         string nomeFinal = nome;
         int tentativa = 1;
 
