@@ -24,9 +24,23 @@ public class NiveisTests
         _agrupada = Parede(_terreo, _p1);
         _grupo = _doc.Create.NewGroup(new List<ElementId> { _agrupada.Id });
         _grupo.AddParameter(new Parameter("Nível", StorageType.ElementId, BuiltInParameter.GROUP_LEVEL)).Set(_p1.Id);
+        // An in-place wall: an element of the walls category that is not a Wall.
+        var noLocal = _doc.AddElement(new FamilySymbol { Category = _doc.Settings.Categories[BuiltInCategory.OST_Walls] });
+        _doc.AddElement(new FamilyInstance(noLocal));
     }
 
     private Level Nivel(string nome, double cotaM) => _doc.AddElement(new Level { Name = nome, Elevation = cotaM * M });
+
+    private Element Escada(string nome, Level baseNivel, Level topo)
+    {
+        var escada = _doc.AddElement(new Element { Name = nome, Category = _doc.Settings.Categories[BuiltInCategory.OST_Stairs] });
+        escada.AddParameter(new Parameter("Base", StorageType.ElementId, BuiltInParameter.STAIRS_BASE_LEVEL_PARAM)).Set(baseNivel.Id);
+        escada.AddParameter(new Parameter("Topo", StorageType.ElementId, BuiltInParameter.STAIRS_TOP_LEVEL_PARAM)).Set(topo.Id);
+        escada.AddParameter(new Parameter("Espelho", StorageType.Double, BuiltInParameter.STAIRS_ACTUAL_RISER_HEIGHT)).Set(3.0 / 18 * M);
+        escada.AddParameter(new Parameter("Piso", StorageType.Double, BuiltInParameter.STAIRS_ACTUAL_TREAD_DEPTH)).Set(0.30 * M);
+        escada.AddParameter(new Parameter("Número de espelhos", StorageType.Integer)).Set(18);
+        return escada;
+    }
 
     private Wall Parede(Level baseNivel, Level topo)
     {
@@ -41,12 +55,7 @@ public class NiveisTests
     [Fact]
     public void Diagnostico_de_subir_o_nivel_aponta_paredes_grupos_e_escada_fora_da_norma()
     {
-        var escada = _doc.AddElement(new Element { Name = "Escada 1", Category = _doc.Settings.Categories[BuiltInCategory.OST_Stairs] });
-        escada.AddParameter(new Parameter("Base", StorageType.ElementId, BuiltInParameter.STAIRS_BASE_LEVEL_PARAM)).Set(_p1.Id);
-        escada.AddParameter(new Parameter("Topo", StorageType.ElementId, BuiltInParameter.STAIRS_TOP_LEVEL_PARAM)).Set(_p2.Id);
-        escada.AddParameter(new Parameter("Espelho", StorageType.Double, BuiltInParameter.STAIRS_ACTUAL_RISER_HEIGHT)).Set(3.0 / 18 * M);
-        escada.AddParameter(new Parameter("Piso", StorageType.Double, BuiltInParameter.STAIRS_ACTUAL_TREAD_DEPTH)).Set(0.30 * M);
-        escada.AddParameter(new Parameter("Número de espelhos", StorageType.Integer)).Set(18);
+        Escada("Escada 1", _p1, _p2);
 
         var r = DiagnosticoNiveisService.Analisar(_doc, _p1, 3.30);
 
@@ -57,6 +66,20 @@ public class NiveisTests
         Assert.Equal(RiscoNivel.Alto, itens["Escada"].Risco);
         Assert.Contains("FORA da norma", itens["Escada"].Detalhe);
         Assert.Contains("2.700 m", itens["Pé-direito"].Detalhe);
+    }
+
+    [Fact]
+    public void Escada_que_chega_ao_nivel_ganha_altura_e_a_que_parte_do_nivel_acima_nao_muda()
+    {
+        Escada("Escada 1", _terreo, _p1);
+        Escada("Escada 2", _p2, Nivel("Cobertura", 9));
+
+        var r = DiagnosticoNiveisService.Analisar(_doc, _p1, 3.09);
+
+        var escadas = r.Itens.Where(i => i.Categoria == "Escada").ToList();
+        Assert.Contains("novo: 17.2 cm", escadas[0].Detalhe);
+        Assert.Equal(RiscoNivel.Medio, escadas[0].Risco);
+        Assert.Contains("novo: 16.7 cm", escadas[1].Detalhe);
     }
 
     [Fact]

@@ -574,7 +574,7 @@ namespace Vellaren.Services.Niveis
             return new FilteredElementCollector(doc)
                 .OfCategory(BuiltInCategory.OST_Walls)
                 .WhereElementIsNotElementType()
-                .Cast<Wall>()
+                .OfType<Wall>()
                 .Where(w =>
                 {
                     try

@@ -172,11 +172,13 @@ namespace Vellaren.Services.Niveis
                             var membros = g.GetMemberIds()
                                 .Select(id => doc.GetElement(id))
                                 .Where(e => e != null);
-                            // A group is counted once, however many of its walls are tied to the
-                            // level above.
+                            // A group is counted once, however many of its walls stand on this
+                            // level and are tied to the level above.
                             return membros.Any(e =>
                                 e.get_Parameter(BuiltInParameter.WALL_HEIGHT_TYPE)
-                                    ?.AsElementId() == nivelAcima.Id);
+                                    ?.AsElementId() == nivelAcima.Id &&
+                                e.get_Parameter(BuiltInParameter.WALL_BASE_CONSTRAINT)
+                                    ?.AsElementId() == nivel.Id);
                         }
                         catch { return false; }
                     })
@@ -258,10 +260,13 @@ namespace Vellaren.Services.Niveis
                         int    numEspelhos = paramRiser      != null ? paramRiser.AsInteger()            : 0;
 
                         // Expected riser after the change, taking the current flight height (riser
-                        // height × riser count) minus the level shift. Example: 17.5 cm × 18 =
-                        // 3.150 m; with Δ +0.090 m the new height is 3.060 m and each riser
-                        // becomes 17.0 cm.
-                        double alturaNova     = espRampa * numEspelhos - deltaM;
+                        // height × riser count) minus the shift when the stair starts on this
+                        // level, plus it when the stair ends on it; a stair tied only to the level
+                        // above keeps its height. Example: 17.5 cm × 18 = 3.150 m; with the base
+                        // at Δ +0.090 m the new height is 3.060 m and each riser becomes 17.0 cm.
+                        double variacao       = (escada.get_Parameter(BuiltInParameter.STAIRS_TOP_LEVEL_PARAM)?.AsElementId() == nivel.Id ? deltaM : 0)
+                                              - (escada.get_Parameter(BuiltInParameter.STAIRS_BASE_LEVEL_PARAM)?.AsElementId() == nivel.Id ? deltaM : 0);
+                        double alturaNova     = espRampa * numEspelhos + variacao;
                         // A zero riser count gives a riser height of 0. That falls outside 16–18
                         // cm, so the stair is rated high risk rather than causing a division by
                         // zero.
@@ -393,7 +398,7 @@ namespace Vellaren.Services.Niveis
             var paredesComBase = new FilteredElementCollector(doc)
                 .OfCategory(BuiltInCategory.OST_Walls)
                 .WhereElementIsNotElementType()
-                .Cast<Wall>()
+                .OfType<Wall>()
                 .Where(e =>
                 {
                     try
@@ -448,9 +453,10 @@ namespace Vellaren.Services.Niveis
                         // A missing top offset is taken as 0.
                         double offset = p.get_Parameter(BuiltInParameter.WALL_TOP_OFFSET)?.AsDouble() ?? 0;
                         // The new base elevation is the current elevation plus the shift,
-                        // converted back to feet. This keeps it in the same units as
-                        // topLevel.Elevation and the offset.
-                        double topNovaElev = nivel.Elevation + MFt(deltaM);
+                        // converted back to feet, plus the wall's base offset. This keeps it in
+                        // the same units as topLevel.Elevation and the offset.
+                        double topNovaElev = nivel.Elevation + MFt(deltaM)
+                            + (p.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET)?.AsDouble() ?? 0);
                         // The fixed top is the other level's elevation plus the wall's top offset.
                         // It does not move when this level changes.
                         double topReal     = topLevel.Elevation + offset;

@@ -94,9 +94,10 @@ namespace Vellaren.Views.Niveis
             var nivelLocal = CmbNivelLocal.SelectedItem as Level;
             if (nivelLocal == null) return;
 
-            // Text that cannot be parsed makes the click return silently, with no message.
+            // Text that cannot be parsed makes the click return silently, with no message. Float
+            // takes no thousands separator, so "3,25" is refused rather than read as 325.
             if (!double.TryParse(TxtNovaCotaLocal.Text,
-                System.Globalization.NumberStyles.Any,
+                System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out double novaM))
                 return;
 

@@ -125,11 +125,11 @@ namespace Vellaren.Views.Niveis
         private void ValidarEntrada()
         {
             // Parsing uses the invariant culture, so only a dot is accepted as the decimal
-            // separator; with NumberStyles.Any a comma is read as a thousands separator, not as a
-            // decimal point.
+            // separator; NumberStyles.Float takes no thousands separator, so "3,25" is refused
+            // rather than read as 325.
             bool valido = CmbNivel.SelectedItem is Level &&
                           double.TryParse(TxtNovaCota.Text,
-                              NumberStyles.Any,
+                              NumberStyles.Float,
                               CultureInfo.InvariantCulture,
                               out _);
             BtnAnalisar.IsEnabled = valido;
@@ -142,7 +142,7 @@ namespace Vellaren.Views.Niveis
             if (!(CmbNivel.SelectedItem is Level nivel)) return;
             // The text is parsed again rather than trusted from ValidarEntrada, because the button
             // handler can run after the text has changed.
-            if (!double.TryParse(TxtNovaCota.Text, NumberStyles.Any,
+            if (!double.TryParse(TxtNovaCota.Text, NumberStyles.Float,
                     CultureInfo.InvariantCulture, out double novaCotaMetros))
                 return;
 
@@ -213,7 +213,7 @@ namespace Vellaren.Views.Niveis
         private void BtnAlterar_Click(object sender, RoutedEventArgs e)
         {
             if (!(CmbNivel.SelectedItem is Level nivel)) return;
-            if (!double.TryParse(TxtNovaCota.Text, NumberStyles.Any,
+            if (!double.TryParse(TxtNovaCota.Text, NumberStyles.Float,
                     CultureInfo.InvariantCulture, out double novaCotaMetros))
                 return;
 

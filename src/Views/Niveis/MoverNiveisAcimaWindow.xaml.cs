@@ -33,6 +33,16 @@ namespace Vellaren.Views.Niveis
 
         // ─── Análise ───
 
+        private void CmbNivelInicial_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            // A new start level discards the analysis, so Mover waits for Analisar again and the
+            // pending records are written for the levels that actually move.
+            _niveisParaMover = new List<Level>();
+            BtnMover.IsEnabled = false;
+            TxtResumo.Text = "";
+            LstNiveis.ItemsSource = null;
+        }
+
         private void BtnAnalisar_Click(object sender, RoutedEventArgs e)
         {
             if (CmbNivelInicial.SelectedItem is not Level nivelInicial) return;
