@@ -82,12 +82,13 @@ namespace Autodesk.Revit.DB
     /// <summary>An opened shared parameter file; every change is written back to it.</summary>
     public class DefinitionFile
     {
-        private static readonly (string Spec, string Arquivo)[] Tipos =
+        /// <summary>The specs the add-in creates; Revit refuses a type id that is not a spec.</summary>
+        internal static readonly (string Spec, string Arquivo)[] Tipos =
         {
             ("autodesk.spec:spec.string-1.0.0", "TEXT"),
-            ("autodesk.spec.aec:integer-1.0.0", "INTEGER"),
+            ("autodesk.spec:spec.int64-2.0.0", "INTEGER"),
             ("autodesk.spec.aec:number-1.0.0", "NUMBER"),
-            ("autodesk.spec.bool:boolean-1.0.0", "YESNO"),
+            ("autodesk.spec:spec.bool-1.0.0", "YESNO"),
         };
 
         internal DefinitionFile(string filename)
@@ -181,6 +182,8 @@ namespace Autodesk.Revit.DB
         {
             if (_definicoes.Any(d => d.Name == options.Name))
                 throw new Autodesk.Revit.Exceptions.ArgumentException($"A parameter named \"{options.Name}\" already exists in the group.");
+            if (DefinitionFile.Tipos.All(t => t.Spec != options.Type.TypeId))
+                throw new Autodesk.Revit.Exceptions.ArgumentException($"\"{options.Type.TypeId}\" is not a valid spec.");
             var def = Adicionar(new ExternalDefinition(options.Name, Guid.NewGuid(), options.Type, _grupo));
             _arquivo.Gravar();
             return def;

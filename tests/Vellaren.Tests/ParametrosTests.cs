@@ -40,6 +40,22 @@ public class ParametrosTests
     }
 
     [Fact]
+    public void Parametros_inteiro_e_sim_nao_sao_criados()
+    {
+        var vm = new CriarParametroViewModel(_doc);
+        vm.Categorias[0].Selecionada = true;
+
+        foreach (var (nome, tipo) in new[] { ("Andar", "Número Inteiro"), ("Acessível", "Sim/Não") })
+        {
+            vm.Nome = nome;
+            vm.Tipo = tipo;
+            vm.CriarCommand.Execute(null);
+            Assert.Equal($"Parâmetro \"{nome}\": Criado.", vm.Status);
+        }
+        Assert.Equal(2, _doc.ParameterBindings.Size);
+    }
+
+    [Fact]
     public void Nome_vazio_e_recusado()
     {
         var vm = new CriarParametroViewModel(_doc) { Nome = "  " };

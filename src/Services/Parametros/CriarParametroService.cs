@@ -191,9 +191,9 @@ namespace Vellaren.Services.Parametros
 
         static ForgeTypeId ResolverTipo(string tipo) => tipo switch
         {
-            "Número Inteiro"  => new ForgeTypeId("autodesk.spec.aec:integer-1.0.0"),
+            "Número Inteiro"  => new ForgeTypeId("autodesk.spec:spec.int64-2.0.0"),
             "Número"          => new ForgeTypeId("autodesk.spec.aec:number-1.0.0"),
-            "Sim/Não"         => new ForgeTypeId("autodesk.spec.bool:boolean-1.0.0"),
+            "Sim/Não"         => new ForgeTypeId("autodesk.spec:spec.bool-1.0.0"),
             _                 => new ForgeTypeId("autodesk.spec:spec.string-1.0.0")
         };
 
