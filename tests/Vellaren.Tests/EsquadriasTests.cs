@@ -71,6 +71,18 @@ public class EsquadriasTests
     }
 
     [Fact]
+    public void AutoNumerar_com_dez_portas_de_uma_folha_nao_repete_o_codigo_da_dupla()
+    {
+        var tipos = Enumerable.Range(0, 10).Select(i => new TipoEsquadria
+            { Categoria = CategoriaEsquadria.PortaAbrir1F, Material = MaterialEsquadria.Madeira, Largura = 0.6 + i * 0.1 }).ToList();
+        tipos.Add(new TipoEsquadria { Categoria = CategoriaEsquadria.PortaAbrir2F, Material = MaterialEsquadria.Madeira, Folhas = 2, Largura = 1.6 });
+
+        EsquadriasService.AutoNumerar(tipos, new PrefixoConfig());
+
+        Assert.Equal(11, tipos.Select(t => t.CodigoNovo).Distinct().Count());
+    }
+
+    [Fact]
     public void Aplicar_cria_o_parametro_Codigo_grava_nos_tipos_e_cria_os_quadros()
     {
         var tipos = Coletar();

@@ -285,6 +285,9 @@ namespace Vellaren.Services.Esquadrias
             // There is one counter per prefix and leaf offset, so single-leaf and multi-leaf types
             // of one prefix number on their own.
             var contadores = new Dictionary<(string PrefixoGrupo, int OffsetFolhas), int>();
+            // A band that runs past ten types (ten single-leaf doors, say) reaches the first code
+            // of the next band, so a code already given is skipped.
+            var usados = new HashSet<string>();
 
             foreach (var t in visiveis)
             {
@@ -299,6 +302,7 @@ namespace Vellaren.Services.Esquadrias
                 // the value plus one. D2 pads to two digits, so 5 becomes "05" and 100 prints as
                 // "100".
                 int idx = contadores[key]++;
+                while (!usados.Add($"{grupo}{idx:D2}")) idx = contadores[key]++;
                 t.CodigoNovo = $"{grupo}{idx:D2}"; // sem hífen: "D01", "P01", "J01", "JV01"
             }
         }

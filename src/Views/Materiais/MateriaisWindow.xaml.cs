@@ -308,14 +308,20 @@ namespace Vellaren.Views.Materiais
 
             var cor = System.Windows.Media.Color.FromRgb(r, g, b);
             PreviewCor.Background = new SolidColorBrush(cor);
-            // The row and swatch are updated before Revit confirms the change. The callback only
-            // reports status and ignores the ok flag.
+            // The row and swatch are updated before Revit confirms the change. If Revit refuses
+            // it, the row gets its previous colour back and the status shows the error.
+            var row = _selecionado;
+            var corAnterior = row.Cor;
             _selecionado.Cor = cor;
 
             _handler.AcaoAtual = MateriaisEventHandler.Acao.AlterarCor;
             _handler.MaterialId = _selecionado.Id;
             _handler.R = r; _handler.G = g; _handler.B = b;
-            _handler.OnConcluido = (_, _) => Dispatcher.Invoke(() => TxtStatus.Text = "Cor atualizada.");
+            _handler.OnConcluido = (ok, msg) => Dispatcher.Invoke(() =>
+            {
+                if (!ok) row.Cor = corAnterior;
+                TxtStatus.Text = ok ? "Cor atualizada." : msg;
+            });
             _externalEvent.Raise();
         }
 
