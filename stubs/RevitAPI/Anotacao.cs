@@ -66,6 +66,7 @@ namespace Autodesk.Revit.DB
     public class CurveElement : Element
     {
         public Curve GeometryCurve { get; internal set; } = null!;
+        public Element? LineStyle { get; set; }
     }
 
     public class DetailCurve : CurveElement

@@ -1,4 +1,6 @@
 using Autodesk.Revit.DB;
+using OfficeOpenXml;
+using OfficeOpenXml.Style;
 using Vellaren.Services.Utilidades;
 using Xunit;
 
@@ -39,5 +41,30 @@ public class ImportarTabelaTests
         Assert.Single(new FilteredElementCollector(_doc).OfClass(typeof(ViewDrafting)));
         Assert.Equal(6, Da<TextNote>(vista).Count());
         Assert.Equal(17, Da<DetailLine>(vista).Count());
+    }
+
+    [Fact]
+    public void Texto_derrama_sobre_as_vazias_sem_linhas_dentro_e_fundo_vazio_nao_derrama()
+    {
+        string xlsx = Path.Combine(Directory.CreateTempSubdirectory().FullName, "faixa.xlsx");
+        using (var pkg = new ExcelPackage())
+        {
+            var ws = pkg.Workbook.Worksheets.Add("Faixa");
+            ws.Cells["A1"].Value = "Total geral das áreas";
+            ws.Cells["A2"].Style.Fill.PatternType = ExcelFillStyle.Solid;
+            ws.Cells["A2"].Style.Fill.BackgroundColor.SetColor(System.Drawing.Color.Yellow);
+            pkg.Workbook.Names.Add("Faixa", ws.Cells["A1:C2"]);
+            pkg.SaveAs(new FileInfo(xlsx));
+        }
+
+        var r = TabelaExcelService.Importar(_doc, xlsx, TabelaExcelService.LerIntervalos(xlsx).Single());
+
+        Assert.True(r.Sucesso, r.Erro);
+        var vista = (View)_doc.GetElement(r.ViewId)!;
+        // Row 1 is one block (2 + 2 lines); row 2 keeps its three cells (6 + 4 lines).
+        Assert.Equal(14, Da<DetailLine>(vista).Count());
+        double largura = Da<DetailLine>(vista).Max(l => l.GeometryCurve.GetEndPoint(1).X);
+        var fundo = Assert.Single(Da<FilledRegion>(vista)).GetBoundaries().Single().Select(c => c.GetEndPoint(0).X).ToList();
+        Assert.Equal(largura / 3, fundo.Max() - fundo.Min(), 6);
     }
 }

@@ -25,6 +25,18 @@ public class LimparMeshTests
         }),
     });
 
+    /// <summary>A closed slab: its top square at z1, facing up, and its bottom at z0, facing down.</summary>
+    private static GeometryElement Laje(double lado, double z0, double z1) => new(new[]
+    {
+        new Mesh(new[]
+        {
+            new[] { new XYZ(0, 0, z1), new XYZ(lado, 0, z1), new XYZ(lado, lado, z1) },
+            new[] { new XYZ(0, 0, z1), new XYZ(lado, lado, z1), new XYZ(0, lado, z1) },
+            new[] { new XYZ(0, 0, z0), new XYZ(lado, lado, z0), new XYZ(lado, 0, z0) },
+            new[] { new XYZ(0, 0, z0), new XYZ(0, lado, z0), new XYZ(lado, lado, z0) },
+        }),
+    });
+
     private static DirectShape Forma(Document doc, string tipo, BuiltInCategory categoria)
     {
         var t = doc.Elementos().OfType<DirectShapeType>().FirstOrDefault(x => x.Name == tipo)
@@ -95,6 +107,35 @@ public class LimparMeshTests
         var contorno = Assert.Single(regiao.GetBoundaries());
         Assert.Equal(4, contorno.Count());
         Assert.False(contorno.IsOpen());
+    }
+
+    [Fact]
+    public void Laje_fechada_da_contorno_so_pela_face_de_cima()
+    {
+        _doc.AddElement(new FilledRegionType { Name = "Região de Máscara" });
+        var laje = Forma(_doc, "IfcSlab", BuiltInCategory.OST_Floors);
+        laje.Geometry = Laje(10, 0, 1);
+        var alvos = new List<AlvoMesh> { new(laje.Id) };
+
+        Assert.Equal(1, MascaraMeshService.CriarMascaras(_doc, _planta, alvos).criadas);
+        Assert.Equal(4, TriangulacaoMeshService.OcultarTriangulacaoVisual(_doc, _planta, alvos, new Color(0, 0, 0)).Contornos);
+    }
+
+    [Fact]
+    public void Vinculo_inteiro_usa_o_plano_de_corte_da_vista()
+    {
+        _doc.AddElement(new FilledRegionType { Name = "Região de Máscara" });
+        var vinculado = new Document { Title = "Arquitetura" };
+        var bancada = Forma(vinculado, "IfcFurniture", BuiltInCategory.OST_GenericModel);
+        // 0.6 to 0.9 m high: near the 1.2 m cut plane, far below the 2.3 m top of the view range.
+        bancada.Geometry = Laje(10, 2, 3);
+        bancada.BoundingBox = new BoundingBoxXYZ { Min = new XYZ(0, 0, 2), Max = new XYZ(10, 10, 3) };
+        var alvos = new List<AlvoMesh> { new(_doc.AddElement(new RevitLinkInstance(vinculado) { Name = "Arquitetura.ifc" }).Id) };
+
+        Assert.Equal(1, MascaraMeshService.CriarMascaras(_doc, _planta, alvos).criadas);
+        Assert.Equal(4, TriangulacaoMeshService.OcultarTriangulacaoVisual(_doc, _planta, alvos, new Color(0, 0, 0)).Contornos);
+        var contorno = new FilteredElementCollector(_doc, _planta.Id).OfClass(typeof(DetailCurve)).Cast<DetailCurve>().First();
+        Assert.Equal(1.2 / 0.3048, contorno.GeometryCurve.GetEndPoint(0).Z, 6);
     }
 
     [Fact]

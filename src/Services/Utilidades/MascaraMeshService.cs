@@ -48,7 +48,7 @@ namespace Vellaren.Services.Utilidades
                     "Crie uma Regiao de Mascara qualquer na vista para registrar o tipo, depois tente novamente."
                 });
 
-            // The cut height is absolute: level elevation plus the view's top clip offset. It is 0
+            // The cut height is absolute: level elevation plus the view's cut plane offset. It is 0
             // for non-plan views.
             double corteZ = ObterElevacaoCorte(view);
             int criadas = 0;
@@ -151,7 +151,7 @@ namespace Vellaren.Services.Utilidades
                     total += ProcessarElemento(elem, transform,
                         hostDoc, viewId, tipoId, corteZ, erros);
                 }
-                catch { /* elemento sem geometria válida */ }
+                catch (Exception ex) { erros.Add($"'{elem.Name}' (no link): {ex.Message}"); }
             }
 
             return total;
@@ -275,9 +275,10 @@ namespace Vellaren.Services.Utilidades
 
                     var normal = (v1 - v0).CrossProduct(v2 - v0);
                     if (normal.GetLength() < 1e-9) continue;
-                    // Winding is not trusted, so downward normals are flipped. Faces pointing down
-                    // are kept, which a ceiling underside would also pass.
-                    if (normal.Z < 0) normal = normal.Negate();
+                    // Downward triangles, such as the underside of a closed slab, are skipped as
+                    // downward faces are in ProcessarSolid; kept, they would count every outline
+                    // edge twice.
+                    if (normal.Z < 0) continue;
                     // Aceita superfícies levemente inclinadas (pisos IFC/Lumion raramente são
                     // puramente horizontais no mesh) — exigimos apenas que a componente Z
                     // domine (>= 30% do vetor normal), descartando paredes verticais puras.
@@ -465,7 +466,7 @@ namespace Vellaren.Services.Utilidades
                     var range  = planView.GetViewRange();
                     var lv     = view.GenLevel;
                     double lvZ = lv?.Elevation ?? 0;
-                    double cpZ = range.GetOffset(PlanViewPlane.TopClipPlane);
+                    double cpZ = range.GetOffset(PlanViewPlane.CutPlane);
                     // With no associated level, only the offset is used, i.e. level elevation 0.
                     return lvZ + cpZ;
                 }

@@ -171,9 +171,10 @@ public static class TabelaExcelPdfService
                     // page.
                     gfx.DrawImage(form, new XRect(-offX, y - offY, sw, sh));
                 }
-                doc.Save(destino);
-                dbg += $" | RASTER nPags={n}";
             }
+            // The page's drawing is flushed when gfx is disposed, so the document is saved after.
+            doc.Save(destino);
+            dbg += $" | RASTER nPags={n}";
         }
         return dbg;
     }

@@ -200,6 +200,8 @@ namespace Vellaren.Services.Utilidades
 
             for (int rRel = 0; rRel < nRows; rRel++)
             {
+                // Columns before this index are covered by text spilled from a cell on their left.
+                int spillAte = 0;
                 for (int cRel = 0; cRel < nCols; cRel++)
                 {
                     int r = iv.LinhaIni + rRel;
@@ -225,7 +227,8 @@ namespace Vellaren.Services.Utilidades
                     // Estende o span se as próximas colunas:
                     //   • não têm merge
                     //   • estão vazias (sem valor)
-                    if (colSpan == 1)
+                    bool derramada = cRel < spillAte;
+                    if (colSpan == 1 && !derramada && !string.IsNullOrWhiteSpace(ws.Cells[r, c].Value?.ToString()))
                     {
                         // Only unmerged cells spill. They widen to the right over following cells
                         // that are empty, the way the spreadsheet lets text overflow. The spill
@@ -244,6 +247,7 @@ namespace Vellaren.Services.Utilidades
                             // therefore ends at cSpill + 1.
                             cFim = cSpill + 1; // estende
                         }
+                        spillAte = cFim;
                     }
 
                     double x0 = xA[cRel], x1 = xA[cFim];
@@ -329,7 +333,8 @@ namespace Vellaren.Services.Utilidades
 
                     // The edges are kept as (boundary, start, end) tuples in sets. An edge shared
                     // by neighbouring cells is then drawn only once. Interior lines of a merged or
-                    // spilled block are never added.
+                    // spilled block are never added: a cell under spilled text adds no edges.
+                    if (derramada) continue;
                     gridH.Add((rRel, cRel, cFim));
                     gridH.Add((rFim, cRel, cFim));
                     gridV.Add((cRel, rRel, rFim));
@@ -353,7 +358,9 @@ namespace Vellaren.Services.Utilidades
             try
             {
                 var curva = Line.CreateBound(p1, p2);
-                doc.Create.NewDetailCurve(view, curva);
+                var linha = doc.Create.NewDetailCurve(view, curva);
+                // The thin style found for the table; without one the default style stays.
+                if (doc.GetElement(tipoLinha) is GraphicsStyle estilo) linha.LineStyle = estilo;
             }
             catch { }
         }
@@ -435,11 +442,11 @@ namespace Vellaren.Services.Utilidades
                         if (fmt.Contains("0.0")) return pct.ToString("0.0") + "%";
                         return pct.ToString("0.##") + "%";
                     }
-                    // Formats with two decimals or a thousands separator use N2. The result
-                    // follows the current culture's separators.
+                    // Formats with two decimals use N2, and a thousands separator without decimals
+                    // N0. The result follows the current culture's separators.
                     if (fmt.Contains("0.00") || fmt.Contains("#,##0.00")) return d.ToString("N2");
                     if (fmt.Contains("0.0")) return d.ToString("0.0");
-                    if (fmt.Contains("#,##")) return d.ToString("N2");
+                    if (fmt.Contains("#,##")) return d.ToString("N0");
                     return d.ToString("0.##");
                 }
 

@@ -300,9 +300,10 @@ namespace Vellaren.Services.Utilidades
                     // A cross product this small means a degenerate triangle with collinear or
                     // coincident vertices, which has no usable normal.
                     if (normal.GetLength() < 1e-9) continue;
-                    // Winding can point the normal down, so it is flipped before the slope test;
-                    // only the tilt matters, not which way the triangle faces.
-                    if (normal.Z < 0) normal = normal.Negate();
+                    // Downward triangles, such as the underside of a closed panel or slab, are
+                    // skipped as downward faces are in ProcessarFace; kept, they would count every
+                    // outline edge twice.
+                    if (normal.Z < 0) continue;
                     // Keeps triangles whose unit normal has Z of at least 0.3, roughly within 72.5
                     // degrees of vertical. Steep facade triangles project to slivers and would
                     // only add noise.
@@ -445,9 +446,9 @@ namespace Vellaren.Services.Utilidades
                 if (view is ViewPlan plan)
                 {
                     var range = plan.GetViewRange();
-                    // Reference height = level elevation plus the top clip offset of the view
+                    // Reference height = level elevation plus the cut plane offset of the view
                     // range. Non-plan views, or any failure, give 0.
-                    return (view.GenLevel?.Elevation ?? 0) + range.GetOffset(PlanViewPlane.TopClipPlane);
+                    return (view.GenLevel?.Elevation ?? 0) + range.GetOffset(PlanViewPlane.CutPlane);
                 }
             }
             catch { }
