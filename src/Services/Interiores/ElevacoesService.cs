@@ -152,7 +152,6 @@ public class ElevacoesService
     public (int criados, int erros, List<string> detalhes) Executar(
         Document doc, CriarElevacoesParams p, IProgress<string>? progress = null)
     {
-        int totalCriados = 0;
         int totalErros = 0;
         var erros = new List<string>();
         var cropElevacoes = new List<(ElementId ViewId, Autodesk.Revit.DB.Architecture.Room Room, Transform linkTf)>();
@@ -256,8 +255,6 @@ public class ElevacoesService
                             cropElevacoes.Add((view.Id, room, linkTransform));
                         }
                     }
-
-                    totalCriados++;
                 }
                 catch (Exception ex)
                 {

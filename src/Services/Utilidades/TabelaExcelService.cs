@@ -228,7 +228,7 @@ namespace Vellaren.Services.Utilidades
                     //   • não têm merge
                     //   • estão vazias (sem valor)
                     bool derramada = cRel < spillAte;
-                    if (colSpan == 1 && !derramada && !string.IsNullOrWhiteSpace(ws.Cells[r, c].Value?.ToString()))
+                    if (colSpan == 1 && !string.IsNullOrWhiteSpace(ws.Cells[r, c].Value?.ToString()))
                     {
                         // Only unmerged cells spill. They widen to the right over following cells
                         // that are empty, the way the spreadsheet lets text overflow. The spill
