@@ -90,8 +90,8 @@ namespace Vellaren.Services.Esquadrias
                     return CategoriaEsquadria.JanelaVeneziana;
 
                 // Correr
-                bool isCobo = tLow.Contains("-cor") || tLow.Contains("_cor");
-                if (isCobo || full.Contains("correr") || full.Contains("desliz") || full.Contains("slid"))
+                bool isSlid = tLow.Contains("-cor") || tLow.Contains("_cor");
+                if (isSlid || full.Contains("correr") || full.Contains("desliz") || full.Contains("slid"))
                     return CategoriaEsquadria.JanelaCorrer;
 
                 if (full.Contains("bascul")) return CategoriaEsquadria.JanelaBasculante;
@@ -130,7 +130,7 @@ namespace Vellaren.Services.Esquadrias
 
                 // A "-abr"/"_abr" suffix marks a hinged door. It only stops the
                 // three-or-more-leaves fallback to sliding further down.
-                bool isCorr = tLow.Contains("-abr") || tLow.Contains("_abr");
+                bool isAbrir = tLow.Contains("-abr") || tLow.Contains("_abr");
                 bool isSlid = tLow.Contains("-cor") || tLow.Contains("_cor") || tLow.Contains("-desliz") || tLow.Contains("-slid");
 
                 if (full.Contains("sanfon") || full.Contains("dobr") || full.Contains("accordion"))
@@ -144,7 +144,7 @@ namespace Vellaren.Services.Esquadrias
                 if (full.Contains("portão") || full.Contains("portao") || full.Contains("cancela") || full.Contains("gradil"))
                     return CategoriaEsquadria.PortaEspecial;
                 // Example: a "-abr" door with 4 leaves skips this test and becomes PortaAbrir2F.
-                if (folhas >= 3 && !isCorr)
+                if (folhas >= 3 && !isAbrir)
                     return CategoriaEsquadria.PortaCorrer;
                 // Two or more leaves, or a name that says double, gives the two-leaf hinged class.
                 // Anything else is single-leaf.
@@ -200,12 +200,11 @@ namespace Vellaren.Services.Esquadrias
 
         public static List<TipoEsquadria> Ordenar(List<TipoEsquadria> lista)
         {
-            // Sorts by category group first. The material key only applies to categories where
-            // IsSlidingFamily is true; for every other category it is 0, so material does not
-            // split them.
+            // Sorts by category group first. The material key only applies to hinged doors
+            // (IsPortaAbrir); for every other category it is 0, so material does not split them.
             return lista
                 .OrderBy(t => CodigoSortGroup(t.Categoria))
-                .ThenBy(t => IsSlidingFamily(t.Categoria) ? MaterialSortGroup(t.Material) : 0)
+                .ThenBy(t => IsPortaAbrir(t.Categoria) ? MaterialSortGroup(t.Material) : 0)
                 .ThenBy(t => t.Folhas)
                 .ThenBy(t => t.Largura)
                 .ThenBy(t => t.Altura)
@@ -253,11 +252,6 @@ namespace Vellaren.Services.Esquadrias
                 MaterialEsquadria.PVC       => 5,
                 _                           => 6,
             };
-        }
-
-        internal static bool IsSlidingFamily(CategoriaEsquadria c)
-        {
-            return c == CategoriaEsquadria.PortaAbrir1F || c == CategoriaEsquadria.PortaAbrir2F;
         }
 
         internal static bool IsPortaAbrir(CategoriaEsquadria c)
@@ -614,9 +608,9 @@ namespace Vellaren.Services.Esquadrias
         /// </summary>
         private static void AjustarTabelaAparencia(ViewSchedule sch, TipoTabela tipoTab)
         {
-            const double FTech = 0.3048;
+            const double FtToM = 0.3048;
             // Converts metres to Revit's internal feet, so 0.025 m becomes about 0.082 ft.
-            double mToFt(double m) => m / FTech;
+            double mToFt(double m) => m / FtToM;
 
             var data    = sch.GetTableData();
 
