@@ -103,8 +103,8 @@ namespace Vellaren.Services.Export
             var docSaida = new DxfDocument(netDxf.Header.DxfVersion.AutoCad2013);
 
             // Remove os layouts padrão criados automaticamente, exceto o "Model"
-            var layoutModelPadrao = docSaida.Layouts.Where(l => l.Name != "Model").ToList();
-            foreach (var l in layoutModelPadrao)
+            var layoutsPadrao = docSaida.Layouts.Where(l => l.Name != "Model").ToList();
+            foreach (var l in layoutsPadrao)
                 docSaida.Layouts.Remove(l);
 
             // ---- Processa cada prancha ----

@@ -8,9 +8,9 @@ namespace Vellaren.Services.Export
 {
     public class ExportDWGService
     {
-        private readonly Autodesk.Revit.DB.Document _doc;
+        private readonly Document _doc;
 
-        public ExportDWGService(Autodesk.Revit.DB.Document doc) => _doc = doc;
+        public ExportDWGService(Document doc) => _doc = doc;
 
         public List<ViewSheet> GetAllSheets()
             => new FilteredElementCollector(_doc)
