@@ -7,7 +7,7 @@ namespace Vellaren.Services.Interiores;
 
 public class ElevacoesService
 {
-    private const double ESCALA = 50;
+    private const int ESCALA = 50;
     private const double OFFSET_TETO_M = 0.50;
     private const double OFFSET_PISO_M = 0.12;
     private const double MARGEM_LAT_M = 0.18;
@@ -32,7 +32,7 @@ public class ElevacoesService
         var mainRooms = new FilteredElementCollector(doc)
             .OfCategory(BuiltInCategory.OST_Rooms)
             .WhereElementIsNotElementType()
-            .Cast<Autodesk.Revit.DB.Architecture.Room>()
+            .Cast<Room>()
             .Where(r => r.Area > 0 && r.Location != null)
             .ToList();
 
@@ -50,7 +50,7 @@ public class ElevacoesService
             var rooms = new FilteredElementCollector(linkDoc)
                 .OfCategory(BuiltInCategory.OST_Rooms)
                 .WhereElementIsNotElementType()
-                .Cast<Autodesk.Revit.DB.Architecture.Room>()
+                .Cast<Room>()
                 .Where(r => r.Area > 0 && r.Location != null)
                 .ToList();
             if (rooms.Count == 0) continue;
@@ -125,7 +125,7 @@ public class ElevacoesService
     // ── Bancadas ──────────────────────────────────────────────────────────────
 
     /// <summary>Lista elementos de bancada do tipo Casework no projeto.</summary>
-    public static List<Autodesk.Revit.DB.Element> ColetarBancadas(Document doc) =>
+    public static List<Element> ColetarBancadas(Document doc) =>
         new FilteredElementCollector(doc)
             .OfCategory(BuiltInCategory.OST_Casework)
             .WhereElementIsNotElementType()
@@ -154,8 +154,8 @@ public class ElevacoesService
     {
         int totalErros = 0;
         var erros = new List<string>();
-        var cropElevacoes = new List<(ElementId ViewId, Autodesk.Revit.DB.Architecture.Room Room, Transform linkTf)>();
-        var viewCrop = new List<(ElementId ViewId, Autodesk.Revit.DB.Architecture.Room Room, Transform linkTf)>();
+        var cropElevacoes = new List<(ElementId ViewId, Room Room, Transform linkTf)>();
+        var viewCrop = new List<(ElementId ViewId, Room Room, Transform linkTf)>();
         var vistasCriadas = new List<(string nome, ElementId id)>();
 
         var todosLinks = new FilteredElementCollector(doc)
@@ -163,7 +163,7 @@ public class ElevacoesService
             .Cast<RevitLinkInstance>()
             .ToList();
         // A scale of zero or less falls back to 1:50.
-        int escala = p.Escala > 0 ? p.Escala : (int)ESCALA;
+        int escala = p.Escala > 0 ? p.Escala : ESCALA;
 
         // Each plan kind has its own counter, shared by all rooms, so numbering runs on across
         // rooms instead of restarting.
@@ -187,9 +187,9 @@ public class ElevacoesService
                     // If the room has no name, the parameter name "Ambiente" is used as a fallback
                     // label.
                     string nomeAmbiente = room.get_Parameter(BuiltInParameter.ROOM_NAME)?.AsString() ?? PARAM_AMBIENTE;
-                    string numeroComparacao = room.get_Parameter(BuiltInParameter.ROOM_NUMBER)?.AsString() ?? "";
+                    string numeroAmbiente = room.get_Parameter(BuiltInParameter.ROOM_NUMBER)?.AsString() ?? "";
 
-                    progress?.Report($"Criando: {numeroComparacao} - {nomeAmbiente}");
+                    progress?.Report($"Criando: {numeroAmbiente} - {nomeAmbiente}");
 
                     // Piso e teto a partir do BoundingBox da Room
                     var (floorElevMaybe, ceilingElevMaybe) = GetFloorCeiling(room, linkTf);
@@ -201,11 +201,10 @@ public class ElevacoesService
                         continue;
                     }
 
-                    var linkTransform = linkTf;
                     // A room with no LocationPoint falls back to the origin, which is then moved
                     // by the link transform.
                     var pt = (room.Location as LocationPoint)?.Point ?? XYZ.Zero;
-                    var ptCenter = linkTransform.OfPoint(pt);
+                    var ptCenter = linkTf.OfPoint(pt);
                     var elevationPoint = new XYZ(ptCenter.X, ptCenter.Y, floorElevMaybe.Value);
 
                     // Levels and floor plans are always searched in the host document, using the
@@ -243,16 +242,16 @@ public class ElevacoesService
                             // The elevation index 0 to 3 also selects the A to D suffix in
                             // GerarNome, so the loop bounds must match the length of DIRECOES.
                             var view = marker.CreateElevation(doc, floorPlanId, dir);
-                            string nomeVista = GerarNome(p, ref numSeq, dir, inst, linkDoc, numeroComparacao, nomeAmbiente);
+                            string nomeVista = GerarNome(p, ref numSeq, dir, inst, linkDoc, numeroAmbiente, nomeAmbiente);
                             SetViewName(view, nomeVista);
                             AplicarTemplate(view, p.Elev.TemplateId);
                             AplicarVisibilidadeLinks(view, todosLinks, inst, linkDoc, p.LinksVisiveis);
                             SetParam(view, PARAM_FASE, p.FaseProjeto);
                             SetParam(view, PARAM_BLOCO, p.Bloco);
                             SetParam(view, PARAM_AMBIENTE, nomeAmbiente);
-                            SalvarRoomData(view, inst, room, linkTransform);
+                            SalvarRoomData(view, inst, room, linkTf);
                             vistasCriadas.Add((nomeVista, view.Id));
-                            cropElevacoes.Add((view.Id, room, linkTransform));
+                            cropElevacoes.Add((view.Id, room, linkTf));
                         }
                     }
                 }
@@ -454,8 +453,8 @@ public class ElevacoesService
                 limiteSup = MToFt(0.55);
             }
 
-            double gPkgX = MToFt(0.015);
-            double gPkgY = MToFt(0.02);
+            double folgaX = MToFt(0.015);
+            double folgaY = MToFt(0.02);
 
             double curX = limiteEsq;
             // Placement works row by row from the top-left corner: it moves right, then drops by
@@ -472,7 +471,7 @@ public class ElevacoesService
                 {
                     if (existingViewportViewIds.Contains(viewId)) continue;
 
-                    var viewElem = doc.GetElement(viewId) as Autodesk.Revit.DB.View;
+                    var viewElem = doc.GetElement(viewId) as View;
 
                     double viewW, viewH;
                     try
@@ -490,7 +489,7 @@ public class ElevacoesService
                     if (curX + viewW > limiteDir && curX > limiteEsq)
                     {
                         curX = limiteEsq;
-                        curY -= (maxHeightInLine + gPkgY);
+                        curY -= (maxHeightInLine + folgaY);
                         maxHeightInLine = 0;
                     }
 
@@ -508,7 +507,7 @@ public class ElevacoesService
                         try { viewport.ChangeTypeId(p.ViewportTypeId); } catch { }
                     }
 
-                    curX += (viewW + gPkgX);
+                    curX += (viewW + folgaX);
                     if (viewH > maxHeightInLine) maxHeightInLine = viewH;
                 }
                 catch (Exception ex)
@@ -531,8 +530,8 @@ public class ElevacoesService
         ref int contador, Level hostLevel, int escala,
         CriarElevacoesParams p, string nome,
         List<(string, ElementId)> lista,
-        List<(ElementId, Autodesk.Revit.DB.Architecture.Room, Transform)> cropList,
-        Autodesk.Revit.DB.Architecture.Room room, Transform linkTf, string tag)
+        List<(ElementId, Room, Transform)> cropList,
+        Room room, Transform linkTf, string tag)
     {
         if (!tp.Criar || tp.TipoId == ElementId.InvalidElementId) return;
         try
@@ -631,21 +630,20 @@ public class ElevacoesService
     // ── Piso e teto da Room ───────────────────────────────────────────────────
 
     private static (double? floorElev, double? ceilingElev) GetFloorCeiling(
-        Autodesk.Revit.DB.Architecture.Room room, Transform linkTf)
+        Room room, Transform linkTf)
     {
         try
         {
-            var bbId = room.get_BoundingBox(null);
+            var bb = room.get_BoundingBox(null);
             // A room with no height, where Max.Z equals Min.Z, is treated like a missing box.
             // Every caller then skips the room or leaves the view as it is.
-            if (bbId != null && bbId.Max.Z > bbId.Min.Z)
+            if (bb != null && bb.Max.Z > bb.Min.Z)
             {
-                var t = linkTf;
                 // Only Z is needed, but it is passed through the link transform so that a link
                 // placed at a different height gives host elevations. The X and Y of zero are
                 // discarded.
-                double floor = t.OfPoint(new XYZ(0, 0, bbId.Min.Z)).Z;
-                double ceiling = t.OfPoint(new XYZ(0, 0, bbId.Max.Z)).Z;
+                double floor = linkTf.OfPoint(new XYZ(0, 0, bb.Min.Z)).Z;
+                double ceiling = linkTf.OfPoint(new XYZ(0, 0, bb.Max.Z)).Z;
                 return (floor, ceiling);
             }
         }
@@ -655,7 +653,7 @@ public class ElevacoesService
 
     // ── Crop planta ───────────────────────────────────────────────────────────
 
-    private static void AplicarCropPlanta(ViewPlan view, Autodesk.Revit.DB.Architecture.Room room,
+    private static void AplicarCropPlanta(ViewPlan view, Room room,
         Transform linkTf)
     {
         if (view == null) return;
@@ -664,7 +662,7 @@ public class ElevacoesService
             var roomBb = room.get_BoundingBox(null);
             if (roomBb == null) return;
 
-            double min = MToFt(MARGEM_PLANTA_M);
+            double margem = MToFt(MARGEM_PLANTA_M);
             var corners = new List<XYZ>();
             // Only the four floor-level corners are transformed. Taking the min and max after the
             // transform keeps the crop aligned to the axes even when the link is rotated.
@@ -672,10 +670,10 @@ public class ElevacoesService
                 foreach (double y in new[] { roomBb.Min.Y, roomBb.Max.Y })
                     corners.Add(linkTf.OfPoint(new XYZ(x, y, roomBb.Min.Z)));
 
-            double minX = corners.Min(p => p.X) - min;
-            double maxX = corners.Max(p => p.X) + min;
-            double minY = corners.Min(p => p.Y) - min;
-            double maxY = corners.Max(p => p.Y) + min;
+            double minX = corners.Min(p => p.X) - margem;
+            double maxX = corners.Max(p => p.X) + margem;
+            double minY = corners.Min(p => p.Y) - margem;
+            double maxY = corners.Max(p => p.Y) + margem;
 
             var cropStart = view.CropBox;
             var newCrop = new BoundingBoxXYZ();
@@ -691,7 +689,7 @@ public class ElevacoesService
 
     // ── Crop elevação: do piso até o teto da Room ─────────────────────────────
 
-    private static void AplicarCrop(View view, Autodesk.Revit.DB.Architecture.Room room,
+    private static void AplicarCrop(View view, Room room,
         Transform linkTf)
     {
         if (view == null) return;
@@ -700,13 +698,13 @@ public class ElevacoesService
 
         try
         {
-            var viewYParam = view.get_Parameter(BuiltInParameter.VIEWER_BOUND_FAR_CLIPPING);
-            var viewZParam = view.get_Parameter(BuiltInParameter.VIEWER_BOUND_OFFSET_FAR);
+            var paramRecorteDistante = view.get_Parameter(BuiltInParameter.VIEWER_BOUND_FAR_CLIPPING);
+            var paramOffsetDistante = view.get_Parameter(BuiltInParameter.VIEWER_BOUND_OFFSET_FAR);
 
             // Far clipping is switched on and its offset is set to the same 4 m used for the crop
             // depth, so the cut depth and the crop agree.
-            if (viewYParam != null && !viewYParam.IsReadOnly) viewYParam.Set(2);
-            if (viewZParam != null && !viewZParam.IsReadOnly) viewZParam.Set(MToFt(PROF_VISTA_M));
+            if (paramRecorteDistante != null && !paramRecorteDistante.IsReadOnly) paramRecorteDistante.Set(2);
+            if (paramOffsetDistante != null && !paramOffsetDistante.IsReadOnly) paramOffsetDistante.Set(MToFt(PROF_VISTA_M));
         }
         catch { }
 
@@ -901,7 +899,7 @@ public class ElevacoesService
 
     private static void SalvarRoomData(
         View vista, RevitLinkInstance inst,
-        Autodesk.Revit.DB.Architecture.Room room,
+        Room room,
         Transform linkTf)
     {
         try
@@ -934,5 +932,5 @@ public class ElevacoesService
         RevitLinkInstance Inst,
         Document LinkDoc,
         string Label,
-        List<Autodesk.Revit.DB.Architecture.Room> Rooms);
+        List<Room> Rooms);
 }

@@ -206,7 +206,7 @@ namespace Vellaren.Views.Interiores
                     var vinculo = _vinculos[i];
                     // Level may be null. The empty fallback only affects the label; the level
                     // combo and filter use "Sem nível".
-                    var nivel = ((SpatialElement)r).Level?.Name ?? "";
+                    var nivel = r.Level?.Name ?? "";
                     var numero = r.get_Parameter(BuiltInParameter.ROOM_NUMBER)?.AsString() ?? "";
                     var nome = r.get_Parameter(BuiltInParameter.ROOM_NAME)?.AsString() ?? "Ambiente";
                     var label = $"{numero}  ·  {nome}  [{nivel}]";
@@ -228,7 +228,7 @@ namespace Vellaren.Views.Interiores
             var atual = CmbNivel.SelectedItem as string;
             var niveis = new List<string> { "<Todos os níveis>" };
             niveis.AddRange(
-                _roomsTodos.Select(ri => ((SpatialElement)ri.Room).Level?.Name ?? "Sem nível")
+                _roomsTodos.Select(ri => ri.Room.Level?.Name ?? "Sem nível")
                            .Distinct().OrderBy(n => n));
             CmbNivel.ItemsSource = niveis;
             CmbNivel.SelectedItem = niveis.Contains(atual ?? "") ? atual : niveis[0];
@@ -242,7 +242,7 @@ namespace Vellaren.Views.Interiores
             {
                 // Only writable string parameters are offered, since the filter compares AsString
                 // values.
-                foreach (Parameter p in ((Element)ri.Room).Parameters)
+                foreach (Parameter p in ri.Room.Parameters)
                 {
                     // A parameter that throws while being inspected is skipped rather than
                     // aborting the whole list.
@@ -284,7 +284,7 @@ namespace Vellaren.Views.Interiores
             // Empty and missing values are left out of the list. While the filter is on, rooms
             // without a value never pass it.
             var valores = _roomsTodos
-                .Select(ri => ((Element)ri.Room).LookupParameter(_paramFiltroAtual)?.AsString() ?? "")
+                .Select(ri => ri.Room.LookupParameter(_paramFiltroAtual)?.AsString() ?? "")
                 .Where(v => !string.IsNullOrEmpty(v))
                 .Distinct().OrderBy(v => v).ToList();
 
@@ -311,7 +311,7 @@ namespace Vellaren.Views.Interiores
             {
                 if (nivelFiltro != "<Todos os níveis>")
                 {
-                    var nv = ((SpatialElement)ri.Room).Level?.Name ?? "Sem nível";
+                    var nv = ri.Room.Level?.Name ?? "Sem nível";
                     if (nv != nivelFiltro) return false;
                 }
                 if (!string.IsNullOrEmpty(prefixoNum))
@@ -324,7 +324,7 @@ namespace Vellaren.Views.Interiores
                 // When no value is selected the set is empty, so this check is skipped.
                 if (_paramFiltroAtual != null && _valoresIncluidos.Count > 0)
                 {
-                    var val = ((Element)ri.Room).LookupParameter(_paramFiltroAtual)?.AsString() ?? "";
+                    var val = ri.Room.LookupParameter(_paramFiltroAtual)?.AsString() ?? "";
                     if (!_valoresIncluidos.Contains(val)) return false;
                 }
                 if (!string.IsNullOrEmpty(buscaTexto) &&
