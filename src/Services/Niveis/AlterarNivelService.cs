@@ -77,11 +77,11 @@ namespace Vellaren.Services.Niveis
                             RestaurarAlcanceDeVisao(doc, viewRangesSalvos, resultado.Avisos);
                             txViewsRestore.Commit();
                         }
-                        catch (Exception exRestURestore)
+                        catch (Exception exRest)
                         {
                             // A failure to restore the views is only reported as a warning. The
                             // level change itself has already been committed and keeps its result.
-                            resultado.Avisos.Add("Falha ao restaurar alcance de visão de alguma planta: " + exRestURestore.Message);
+                            resultado.Avisos.Add("Falha ao restaurar alcance de visão de alguma planta: " + exRest.Message);
                         }
                     }
                 }

@@ -8,7 +8,7 @@ using Autodesk.Revit.DB.Architecture;
 namespace Vellaren.Services.Niveis
 {
     /// <summary>
-    /// Analisa o impacto de alterar a cota de um nível no projeto revitAPI.
+    /// Analisa o impacto de alterar a cota de um nível no projeto Revit.
     ///
     /// Este serviço apenas coleta informações para o diagnóstico — não altera nada.
     /// </summary>
@@ -50,7 +50,7 @@ namespace Vellaren.Services.Niveis
             {
                 Nivel      = nivel,
                 CotaAtualM = cotaAtualM,
-                CotaNovam  = novaCotaM,
+                CotaNovaM  = novaCotaM,
                 DeltaM     = deltaM
             };
 
@@ -121,7 +121,7 @@ namespace Vellaren.Services.Niveis
             if (!gruposDoDoc.Any()) return;
 
             // Grupos hospedados neste nível
-            var gruposNestenivel = gruposDoDoc
+            var gruposNesteNivel = gruposDoDoc
                 .Where(g =>
                 {
                     try
@@ -135,9 +135,9 @@ namespace Vellaren.Services.Niveis
                 })
                 .ToList();
 
-            if (gruposNestenivel.Any())
+            if (gruposNesteNivel.Any())
             {
-                var tipos = gruposNestenivel
+                var tipos = gruposNesteNivel
                     .GroupBy(g =>
                     {
                         // Groups whose type name cannot be read are counted together under "?".
@@ -153,7 +153,7 @@ namespace Vellaren.Services.Niveis
                     Risco      = RiscoNivel.Alto,
                     Categoria  = "Grupos",
                     Descricao  = "Instâncias de grupo hospedadas neste nível",
-                    Quantidade = gruposNestenivel.Count,
+                    Quantidade = gruposNesteNivel.Count,
                     Detalhe    = $"Tipos: {resumoTipos}\n" +
                                  $"⚠ Podem criar novos tipos de grupo ou excluir elementos internos ao ser alterado."
                 });
@@ -237,7 +237,7 @@ namespace Vellaren.Services.Niveis
                 {
                     try
                     {
-                        var paramEspRampa = escada.get_Parameter(BuiltInParameter.STAIRS_ACTUAL_RISER_HEIGHT);
+                        var paramEspelho = escada.get_Parameter(BuiltInParameter.STAIRS_ACTUAL_RISER_HEIGHT);
                         var paramProfPiso = escada.get_Parameter(BuiltInParameter.STAIRS_ACTUAL_TREAD_DEPTH);
 
                         // The riser count is found by scanning for the first integer parameter
@@ -255,7 +255,7 @@ namespace Vellaren.Services.Niveis
 
                         // Revit stores lengths in feet. Riser height and tread depth are converted
                         // to metres here, and a missing parameter becomes 0.
-                        double espRampa   = paramEspRampa    != null ? FtM(paramEspRampa.AsDouble())    : 0;
+                        double espelhoM   = paramEspelho    != null ? FtM(paramEspelho.AsDouble())    : 0;
                         double profPisoM  = paramProfPiso    != null ? FtM(paramProfPiso.AsDouble())    : 0;
                         int    numEspelhos = paramRiser      != null ? paramRiser.AsInteger()            : 0;
 
@@ -266,15 +266,15 @@ namespace Vellaren.Services.Niveis
                         // at Δ +0.090 m the new height is 3.060 m and each riser becomes 17.0 cm.
                         double variacao       = (escada.get_Parameter(BuiltInParameter.STAIRS_TOP_LEVEL_PARAM)?.AsElementId() == nivel.Id ? deltaM : 0)
                                               - (escada.get_Parameter(BuiltInParameter.STAIRS_BASE_LEVEL_PARAM)?.AsElementId() == nivel.Id ? deltaM : 0);
-                        double alturaNova     = espRampa * numEspelhos + variacao;
+                        double alturaNova     = espelhoM * numEspelhos + variacao;
                         // A zero riser count gives a riser height of 0. That falls outside 16–18
                         // cm, so the stair is rated high risk rather than causing a division by
                         // zero.
-                        double espRampaNova   = numEspelhos > 0 ? alturaNova / numEspelhos : 0;
-                        bool   espelhoNormOk  = espRampaNova >= 0.160 && espRampaNova <= 0.180;
+                        double espelhoNovoM   = numEspelhos > 0 ? alturaNova / numEspelhos : 0;
+                        bool   espelhoNormOk  = espelhoNovoM >= 0.160 && espelhoNovoM <= 0.180;
                         // Blondel value = 2 × riser + tread. Example: 2 × 0.170 + 0.300 = 0.640 m,
                         // which is inside the 0.630–0.650 range.
-                        double blondelNovo    = 2 * espRampaNova + profPisoM;
+                        double blondelNovo    = 2 * espelhoNovoM + profPisoM;
                         // The Blondel check only passes when a tread depth was actually read. With
                         // no depth, blondelOk is false and the stair is always rated high.
                         bool   blondelOk      = profPisoM > 0 && blondelNovo >= 0.630 && blondelNovo <= 0.650;
@@ -283,8 +283,8 @@ namespace Vellaren.Services.Niveis
                         // either the riser rule or the Blondel rule fails.
                         var risco = (espelhoNormOk && blondelOk) ? RiscoNivel.Medio : RiscoNivel.Alto;
 
-                        var detalhe = new System.Text.StringBuilder();
-                        detalhe.AppendLine($"Espelho atual: {espRampa * 100:F1} cm  →  novo: {espRampaNova * 100:F1} cm");
+                        var detalhe = new StringBuilder();
+                        detalhe.AppendLine($"Espelho atual: {espelhoM * 100:F1} cm  →  novo: {espelhoNovoM * 100:F1} cm");
                         detalhe.AppendLine(espelhoNormOk
                             ? "✓ Espelho dentro da norma (16–18 cm)"
                             : "⚠ Espelho FORA da norma NBR 9077/9050 (16–18 cm) — rever número de espelhos.");
@@ -455,14 +455,14 @@ namespace Vellaren.Services.Niveis
                         // The new base elevation is the current elevation plus the shift,
                         // converted back to feet, plus the wall's base offset. This keeps it in
                         // the same units as topLevel.Elevation and the offset.
-                        double topNovaElev = nivel.Elevation + MFt(deltaM)
+                        double baseNovaElev = nivel.Elevation + MFt(deltaM)
                             + (p.get_Parameter(BuiltInParameter.WALL_BASE_OFFSET)?.AsDouble() ?? 0);
                         // The fixed top is the other level's elevation plus the wall's top offset.
                         // It does not move when this level changes.
                         double topReal     = topLevel.Elevation + offset;
                         // alturaRes is in Revit internal feet, like the elevations it comes from.
                         // It is converted to metres only when stored for display.
-                        double alturaRes   = topReal - topNovaElev;
+                        double alturaRes   = topReal - baseNovaElev;
 
                         // Walls whose remaining height would be at or below this small positive
                         // threshold are flagged, not only those with negative height. This is

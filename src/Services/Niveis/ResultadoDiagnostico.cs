@@ -23,7 +23,7 @@ namespace Vellaren.Services.Niveis
         /// Heights in metres; DeltaM is the change between current and new height.
         /// </summary>
         public double              CotaAtualM    { get; set; }
-        public double              CotaNovam     { get; set; }
+        public double              CotaNovaM     { get; set; }
         public double              DeltaM        { get; set; }
         public List<ItemDiagnostico> Itens       { get; set; } = new();
         /// <summary>
