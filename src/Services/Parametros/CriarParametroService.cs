@@ -124,8 +124,8 @@ namespace Vellaren.Services.Parametros
                     return (false, "Nenhuma categoria válida encontrada.");
 
                 ElementBinding binding = instancia
-                    ? (ElementBinding)doc.Application.Create.NewInstanceBinding(catSet)
-                    : (ElementBinding)doc.Application.Create.NewTypeBinding(catSet);
+                    ? doc.Application.Create.NewInstanceBinding(catSet)
+                    : doc.Application.Create.NewTypeBinding(catSet);
 
                 string avisoCats = notFound.Count > 0
                     ? $" (cats não encontradas: {string.Join(", ", notFound)})" : "";
