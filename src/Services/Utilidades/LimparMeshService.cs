@@ -9,9 +9,9 @@ namespace Vellaren.Services.Utilidades;
 /// </summary>
 public static class LimparMeshService
 {
-    public static System.Collections.Generic.List<GrupoMesh> ColetarGrupos(Autodesk.Revit.DB.Document doc)
+    public static List<GrupoMesh> ColetarGrupos(Document doc)
     {
-        var grupos = new System.Collections.Generic.Dictionary<string, GrupoMesh>();
+        var grupos = new Dictionary<string, GrupoMesh>();
 
         void Adicionar(AlvoMesh alvo, string origem, string cat, string tipo)
         {
@@ -46,14 +46,14 @@ public static class LimparMeshService
                 string nome = lk.Name ?? "";
                 // A link counts as IFC when its name contains "IFC" in any case; the ".ifc" test
                 // is already covered by that.
-                if (!nome.Contains(".ifc", System.StringComparison.OrdinalIgnoreCase) &&
-                    !nome.Contains("IFC", System.StringComparison.OrdinalIgnoreCase)) continue;
+                if (!nome.Contains(".ifc", StringComparison.OrdinalIgnoreCase) &&
+                    !nome.Contains("IFC", StringComparison.OrdinalIgnoreCase)) continue;
 
                 // The whole link is added as a host element before its contents, so it can be
                 // hidden or deleted even when its document is unloaded.
                 Adicionar(new AlvoMesh(lk.Id, null), "Vínculo IFC", "Modelo vinculado (inteiro)", nome);
 
-                Autodesk.Revit.DB.Document ldoc = lk.GetLinkDocument();
+                Document ldoc = lk.GetLinkDocument();
                 // An unloaded link has no document; it keeps only the whole-link entry.
                 if (ldoc == null) continue;
 
@@ -79,7 +79,7 @@ public static class LimparMeshService
             .ToList();
     }
 
-    public static string ObterNomeTipo(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.Element e)
+    public static string ObterNomeTipo(Document doc, Element e)
     {
         try
         {
@@ -92,7 +92,7 @@ public static class LimparMeshService
 
         try
         {
-            var p = e.get_Parameter(Autodesk.Revit.DB.BuiltInParameter.ALL_MODEL_TYPE_NAME);
+            var p = e.get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_NAME);
             if (p != null) return p.AsString() ?? "";
         }
         catch { }
@@ -100,13 +100,13 @@ public static class LimparMeshService
         return "(sem tipo)";
     }
 
-    public static (int aplicados, System.Collections.Generic.List<string> notas) OcultarNaVista(
-        Autodesk.Revit.DB.Document doc,
-        Autodesk.Revit.DB.View view,
-        System.Collections.Generic.List<AlvoMesh> alvos)
+    public static (int aplicados, List<string> notas) OcultarNaVista(
+        Document doc,
+        View view,
+        List<AlvoMesh> alvos)
     {
         int aplicados = 0;
-        var notas = new System.Collections.Generic.List<string>();
+        var notas = new List<string>();
 
         // Link-internal targets are counted once into a note and then left out of every operation.
         int pulados = alvos.Count(a => a.DentroDeLink);
@@ -126,7 +126,7 @@ public static class LimparMeshService
             return (0, notas);
         }
 
-        using var t = new Autodesk.Revit.DB.Transaction(doc, "Ocultar Mesh IFC na Vista");
+        using var t = new Transaction(doc, "Ocultar Mesh IFC na Vista");
         t.Start();
 
         try
@@ -136,20 +136,20 @@ public static class LimparMeshService
             view.HideElements(ids);
             aplicados = ids.Count;
         }
-        catch (System.Exception ex) { notas.Add(ex.Message); }
+        catch (Exception ex) { notas.Add(ex.Message); }
 
         // The transaction commits even after a failure so earlier work in it is kept.
         t.Commit();
         return (aplicados, notas);
     }
 
-    public static (int aplicados, System.Collections.Generic.List<string> notas) OcultarSuperficies(
-        Autodesk.Revit.DB.Document doc,
-        Autodesk.Revit.DB.View view,
-        System.Collections.Generic.List<AlvoMesh> alvos)
+    public static (int aplicados, List<string> notas) OcultarSuperficies(
+        Document doc,
+        View view,
+        List<AlvoMesh> alvos)
     {
         int aplicados = 0;
-        var notas = new System.Collections.Generic.List<string>();
+        var notas = new List<string>();
 
         int pulados = alvos.Count(a => a.DentroDeLink);
         if (pulados > 0)
@@ -161,7 +161,7 @@ public static class LimparMeshService
         semLinha.SetSurfaceTransparency(100);
         semLinha.SetSurfaceForegroundPatternVisible(false);
 
-        using var t = new Autodesk.Revit.DB.Transaction(doc, "Ocultar superfícies Mesh IFC");
+        using var t = new Transaction(doc, "Ocultar superfícies Mesh IFC");
         t.Start();
 
         foreach (var a in alvos.Where(x => !x.DentroDeLink))
@@ -172,25 +172,25 @@ public static class LimparMeshService
                 view.SetElementOverrides(a.Id, semLinha);
                 aplicados++;
             }
-            catch (System.Exception ex) { notas.Add(ex.Message); }
+            catch (Exception ex) { notas.Add(ex.Message); }
         }
 
         t.Commit();
         return (aplicados, notas);
     }
 
-    public static (int aplicados, System.Collections.Generic.List<string> notas) Excluir(
-        Autodesk.Revit.DB.Document doc,
-        System.Collections.Generic.List<AlvoMesh> alvos)
+    public static (int aplicados, List<string> notas) Excluir(
+        Document doc,
+        List<AlvoMesh> alvos)
     {
         int aplicados = 0;
-        var notas = new System.Collections.Generic.List<string>();
+        var notas = new List<string>();
 
         int pulados = alvos.Count(a => a.DentroDeLink);
         if (pulados > 0)
             notas.Add($"{pulados} peça(s) dentro de vínculo ignorada(s): não é possível excluir um elemento individual de um link a partir do documento hospedeiro. Exclua o vínculo inteiro, ou edite o arquivo vinculado diretamente.");
 
-        using var t = new Autodesk.Revit.DB.Transaction(doc, "Excluir Mesh IFC");
+        using var t = new Transaction(doc, "Excluir Mesh IFC");
         t.Start();
 
         foreach (var a in alvos.Where(x => !x.DentroDeLink))
@@ -198,7 +198,7 @@ public static class LimparMeshService
             // Deleting one id can also remove dependent elements; a target already gone throws and
             // becomes a note.
             try { doc.Delete(a.Id); aplicados++; }
-            catch (System.Exception ex) { notas.Add(ex.Message); }
+            catch (Exception ex) { notas.Add(ex.Message); }
         }
 
         t.Commit();

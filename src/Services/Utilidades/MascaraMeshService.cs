@@ -13,10 +13,10 @@ namespace Vellaren.Services.Utilidades
     public static class MascaraMeshService
     {
         /// <summary>
-        /// Endpoint tolerance when chaining edges into loops, in feet despite the name. At 0.003
-        /// ft, about 0.9 mm, ends closer than this count as the same point.
+        /// Endpoint tolerance when chaining edges into loops, in feet. At 0.003 ft, about 0.9 mm,
+        /// ends closer than this count as the same point.
         /// </summary>
-        private const double SNAP_MM       = 0.003;
+        private const double SNAP_FT       = 0.003;
         /// <summary>
         /// Loops whose XY area is at or below this, in square feet, are dropped as degenerate.
         /// </summary>
@@ -341,7 +341,7 @@ namespace Vellaren.Services.Utilidades
         }
 
         // Constrói CurveLoops a partir de uma lista de arestas soltas, unindo pontas
-        // com SNAP_MM de tolerância.
+        // com SNAP_FT de tolerância.
         private static List<CurveLoop> FormLoops(List<Line> arestas, double z)
         {
             var loops = new List<CurveLoop>();
@@ -356,30 +356,30 @@ namespace Vellaren.Services.Utilidades
                 restantes.RemoveAt(0);
 
                 // Ponto inicial e final efetivos da cadeia (ainda não-reorientada)
-                var startPt = ((Curve)cadeia[0]).GetEndPoint(0);
-                var currEnd = ((Curve)cadeia[0]).GetEndPoint(1);
+                var startPt = cadeia[0].GetEndPoint(0);
+                var currEnd = cadeia[0].GetEndPoint(1);
 
                 bool progresso = true;
-                // The loop stops when the chain returns within SNAP_MM of its start or no
+                // The loop stops when the chain returns within SNAP_FT of its start or no
                 // remaining edge touches its end. The search is linear per step, quadratic
                 // overall.
-                while (progresso && currEnd.DistanceTo(startPt) > SNAP_MM)
+                while (progresso && currEnd.DistanceTo(startPt) > SNAP_FT)
                 {
                     progresso = false;
                     for (int i = 0; i < restantes.Count; i++)
                     {
                         var rl = restantes[i];
-                        var p0 = ((Curve)rl).GetEndPoint(0);
-                        var p1 = ((Curve)rl).GetEndPoint(1);
+                        var p0 = rl.GetEndPoint(0);
+                        var p1 = rl.GetEndPoint(1);
 
-                        if (currEnd.DistanceTo(p0) < SNAP_MM)
+                        if (currEnd.DistanceTo(p0) < SNAP_FT)
                         {
                             // Each matched edge is re-created oriented head-to-tail so the chain
                             // is continuously directed.
                             cadeia.Add(Line.CreateBound(p0, p1));
                             currEnd = p1;
                         }
-                        else if (currEnd.DistanceTo(p1) < SNAP_MM)
+                        else if (currEnd.DistanceTo(p1) < SNAP_FT)
                         {
                             cadeia.Add(Line.CreateBound(p1, p0));
                             currEnd = p0;
@@ -392,26 +392,26 @@ namespace Vellaren.Services.Utilidades
                     }
                 }
 
-                // Closure accepts a gap up to 0.03 ft, ten times SNAP_MM, since growth may stop
+                // Closure accepts a gap up to 0.03 ft, ten times SNAP_FT, since growth may stop
                 // short of the start point.
                 if (currEnd.DistanceTo(startPt) <= 0.03 && cadeia.Count >= 3)
                 {
                     try
                     {
                         var pts = cadeia
-                            .Select(l => new XYZ(((Curve)l).GetEndPoint(0).X,
-                                                 ((Curve)l).GetEndPoint(0).Y, z))
+                            .Select(l => new XYZ(l.GetEndPoint(0).X,
+                                                 l.GetEndPoint(0).Y, z))
                             .ToList();
 
                         var lastL = cadeia[cadeia.Count - 1];
                         // The final endpoint is appended so the list is a closed ring (first ≈
                         // last) before simplification.
-                        pts.Add(new XYZ(((Curve)lastL).GetEndPoint(1).X,
-                                        ((Curve)lastL).GetEndPoint(1).Y, z));
+                        pts.Add(new XYZ(lastL.GetEndPoint(1).X,
+                                        lastL.GetEndPoint(1).Y, z));
 
                         // Douglas-Peucker with a 0.16 ft (about 5 cm) tolerance reduces
                         // triangulated outlines to a few vertices.
-                        pts = ContornoSimplificador.DouglasPeucker(pts, 0.16);
+                        pts = ContornoSimplificador.DouglasPeucker(pts, ContornoSimplificador.TOLERANCIA_PADRAO_FT);
 
                         // The count excludes the duplicated closing point. Inside the try,
                         // continue skips only this loop.

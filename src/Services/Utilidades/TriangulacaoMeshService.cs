@@ -24,7 +24,7 @@ namespace Vellaren.Services.Utilidades
         /// Ocultar Triangulacao Visual. Edita o documento do Revit.
         /// </summary>
         public static (int MeshesOcultos, int Contornos, List<string> Erros) OcultarTriangulacaoVisual(
-            Document doc, View view, List<AlvoMesh> alvos, Autodesk.Revit.DB.Color cor)
+            Document doc, View view, List<AlvoMesh> alvos, Color cor)
         {
             int meshes = 0, contornos = 0;
             var erros = new List<string>();
@@ -137,7 +137,7 @@ namespace Vellaren.Services.Utilidades
         /// <summary>
         /// Aplica override de linhas (peso 1 + cor) de projeção e corte ao elemento na vista.
         /// </summary>
-        private static void AplicarLinhasInvisiveis(View view, ElementId id, Autodesk.Revit.DB.Color cor)
+        private static void AplicarLinhasInvisiveis(View view, ElementId id, Color cor)
         {
             var ogs = new OverrideGraphicSettings();
             // Weight 1 plus the given color, for both projection and cut lines, fades the mesh
@@ -200,18 +200,18 @@ namespace Vellaren.Services.Utilidades
 
             // Aresta contada em uma única face = aresta de limite; em duas = interna.
             // Acima de 60000 arestas o elemento é ignorado para não travar o Revit.
-            var aretas = new Dictionary<string, (XYZ p0, XYZ p1, int count)>();
-            ColetarArestasHorizontais(geom, transform, aretas);
+            var arestas = new Dictionary<string, (XYZ p0, XYZ p1, int count)>();
+            ColetarArestasHorizontais(geom, transform, arestas);
             // Counted after collection, so a very dense mesh is still fully traversed once; the
             // limit only prevents the quadratic loop stitching.
-            if (aretas.Count > 60000)
+            if (arestas.Count > ContornoSimplificador.MAX_ARESTAS_TOTAL)
             {
-                AdicionarErro(erros, $"'{elem.Name}': mesh com {aretas.Count} arestas — acima do limite de " +
-                    $"seguranca ({60000}). Elemento ignorado para evitar travar o Revit.");
+                AdicionarErro(erros, $"'{elem.Name}': mesh com {arestas.Count} arestas — acima do limite de " +
+                    $"seguranca ({ContornoSimplificador.MAX_ARESTAS_TOTAL}). Elemento ignorado para evitar travar o Revit.");
                 return 0;
             }
 
-            var arestasHorizontais = aretas.Values
+            var arestasHorizontais = arestas.Values
                 .Where(e => e.count == 1)
                 .Select(e => Line.CreateBound(e.p0, e.p1))
                 .ToList();
@@ -397,9 +397,9 @@ namespace Vellaren.Services.Utilidades
                     var pontos = cadeia.Select(l => new XYZ(l.GetEndPoint(0).X, l.GetEndPoint(0).Y, z)).ToList();
                     var ult = cadeia[cadeia.Count - 1];
                     pontos.Add(new XYZ(ult.GetEndPoint(1).X, ult.GetEndPoint(1).Y, z));
-                    pontos = ContornoSimplificador.DouglasPeucker(pontos, 0.16);
+                    pontos = ContornoSimplificador.DouglasPeucker(pontos, ContornoSimplificador.TOLERANCIA_PADRAO_FT);
                     // Loop com mais de 300 segmentos após simplificação é descartado
-                    if (pontos.Count - 1 > 300) continue;
+                    if (pontos.Count - 1 > ContornoSimplificador.MAX_SEGMENTOS_POR_LOOP) continue;
                     var loop = new CurveLoop();
                     // Segments no longer than MIN_SEG are skipped. If that leaves a gap, IsOpen
                     // below rejects the loop.

@@ -23,7 +23,7 @@ public partial class LimparMeshIfcWindow : Window
     /// _todos holds every group not yet treated, whether or not the search shows it. _visiveis is
     /// rebuilt from it on each filter.
     /// </summary>
-    private System.Collections.Generic.List<GrupoMeshItem> _todos = new();
+    private List<GrupoMeshItem> _todos = new();
     private ObservableCollection<GrupoMeshItem>            _visiveis = new();
 
     public LimparMeshIfcWindow(Autodesk.Revit.DB.Document doc, Autodesk.Revit.DB.View view)
@@ -121,7 +121,7 @@ public partial class LimparMeshIfcWindow : Window
     /// <summary>
     /// Includes selected groups that the current search hides, so an action also reaches them.
     /// </summary>
-    private System.Collections.Generic.List<AlvoMesh> AlvosSelecionados() =>
+    private List<AlvoMesh> AlvosSelecionados() =>
         _todos.Where(g => g.Selecionado).SelectMany(g => g.Alvos).ToList();
 
     private void TxtBusca_TextChanged(object sender, TextChangedEventArgs e) => AplicarFiltro();
@@ -262,7 +262,7 @@ public partial class LimparMeshIfcWindow : Window
         AtualizarResumo();
     }
 
-    private void MostrarResultado(string msg, System.Collections.Generic.List<string> erros)
+    private void MostrarResultado(string msg, List<string> erros)
     {
         // Reports the full error count but lists only the first three. For example, 5 errors show
         // "5 erro(s)" followed by 3 lines.
