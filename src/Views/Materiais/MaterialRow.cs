@@ -2,15 +2,13 @@ using System.Windows;
 using System.Windows.Media;
 using Vellaren.Services;
 using Vellaren.Services.Materiais;
-using WinMedia = System.Windows.Media;
-using WpfColor = System.Windows.Media.Color;
 
 namespace Vellaren.Views.Materiais;
 
 public class MaterialRow : System.ComponentModel.INotifyPropertyChanged
 {
     private string  _nome;
-    private WinMedia.Color _cor;
+    private Color _cor;
     private double  _transparencia;
 
     /// <summary>
@@ -37,7 +35,7 @@ public class MaterialRow : System.ComponentModel.INotifyPropertyChanged
         set { _nome = value; Notify(nameof(Nome)); }
     }
 
-    public WpfColor Cor
+    public Color Cor
     {
         get => _cor;
         // Setting Cor also raises CorBrush, since the brush is built from _cor on every read;
@@ -65,15 +63,15 @@ public class MaterialRow : System.ComponentModel.INotifyPropertyChanged
     /// A new brush on every read; only the non-zero case gets Opacity 0.15, so the same teal shows
     /// as a faint background and as full-strength text.
     /// </summary>
-    public WinMedia.Brush UsoBackground =>
+    public Brush UsoBackground =>
         UsoCount != 0
-            ? new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x14, 0xB8, 0xA6)) { Opacity = 0.15 }
-            : new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x1E, 0x29, 0x3B));
+            ? new SolidColorBrush(Color.FromRgb(0x14, 0xB8, 0xA6)) { Opacity = 0.15 }
+            : new SolidColorBrush(Color.FromRgb(0x1E, 0x29, 0x3B));
 
-    public WinMedia.Brush UsoForeground =>
+    public Brush UsoForeground =>
         UsoCount != 0
-            ? new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x14, 0xB8, 0xA6))
-            : new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x47, 0x55, 0x69));
+            ? new SolidColorBrush(Color.FromRgb(0x14, 0xB8, 0xA6))
+            : new SolidColorBrush(Color.FromRgb(0x47, 0x55, 0x69));
 
     #region INotifyPropertyChanged
 
