@@ -25,11 +25,11 @@ namespace Vellaren.Services.Utilidades
         /// Elements with more distinct horizontal edges than this are skipped whole so the loop
         /// search, which is quadratic in edge count, stays bounded.
         /// </summary>
-        private const int GEOM_MAX_ARESTAS  = 60000;
+        private const int GEOM_MAX_ARESTAS  = ContornoSimplificador.MAX_ARESTAS_TOTAL;
         /// <summary>
         /// A simplified loop with more vertices than this is discarded rather than drawn.
         /// </summary>
-        private const int GEOM_MAX_VERTICES = 300;
+        private const int GEOM_MAX_VERTICES = ContornoSimplificador.MAX_SEGMENTOS_POR_LOOP;
 
         /// <summary>
         /// Returns how many regions were created plus one message per element, loop or link that
